@@ -1,6 +1,9 @@
 using System;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ScrollView = Xamarin.Forms.ScrollView;
+using Entry = Xamarin.Forms.Entry;
 using CYTATOR.Helpers;
 
 namespace CYTATOR
@@ -57,7 +60,7 @@ namespace CYTATOR
 		public LoginPage()
 		{
 			CloudAccess = new Cloud();
-			Page.SetUseSafeArea(On<iOS>(), true);
+			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<iOS>(), true);
 
 			Login = Settings.UID != "xxsxxsxxsxx" && Settings.UID != "" && Settings.Email != "" && Settings.RegMode != 0;
 

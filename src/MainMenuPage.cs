@@ -2,6 +2,7 @@ using CYTATOR.Helpers;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ScrollView = Xamarin.Forms.ScrollView;
 
 namespace CYTATOR
 {

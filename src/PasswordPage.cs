@@ -30,7 +30,7 @@ namespace CYTATOR
             Title = "Set Password";
             Settings.PageReturnCode = 0;
             var buttonHeight = 20;
-            if (Device.RuntimePlatform == Device.WinRT) buttonHeight = 38;
+            if (Device.RuntimePlatform == "WinRT") buttonHeight = 38;
 
             firstReg = false; changeReg = true;
 

@@ -5,6 +5,8 @@ using Xamarin.Forms;
 using CYTATOR.Helpers;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ScrollView = Xamarin.Forms.ScrollView;
+using Entry = Xamarin.Forms.Entry;
 using Plugin.Connectivity;
 
 namespace CYTATOR
@@ -183,7 +185,7 @@ namespace CYTATOR
 			Settings.PageReturnCode = 0;
 
 			int entryHeight = 20;
-			if (Device.RuntimePlatform == Device.WinRT) {
+			if (Device.RuntimePlatform == "WinRT") {
 				entryHeight = 38;
 			}
 

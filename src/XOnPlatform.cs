@@ -20,7 +20,7 @@ namespace CYTATOR
                 return onPlatform.iOS;
             case Device.Android:
                 return onPlatform.Android;
-            case Device.WinPhone:
+            case "WinPhone":
                 return onPlatform.WinPhone;
             // Any platform not matched above gets the Windows value, which is default(T) if it was
             // never set.
