@@ -85,10 +85,10 @@ namespace CYTATOR
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			// SoftVer must hold at least 12 characters, or Substring throws
-			// ArgumentOutOfRangeException; only the text from index 12 onward is shown.
+			// Only the text from index 12 onward is shown; a shorter SoftVer (before any cloud
+			// data) is shown whole.
 			Label labelHeader7 = new Label {
-				Text = "Display software version  "+CYTATOR.Helpers.Settings.SoftVer.Substring(12),
+				Text = "Display software version  "+(CYTATOR.Helpers.Settings.SoftVer.Length > 12 ? CYTATOR.Helpers.Settings.SoftVer.Substring(12) : CYTATOR.Helpers.Settings.SoftVer),
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};

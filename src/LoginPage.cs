@@ -212,7 +212,7 @@ namespace CYTATOR
 			Settings.Email = email;
 			Settings.Password = new CRC32().Calc(pw).ToString();
 
-			Settings.SaltedPassword = new CRC32().Calc("PASSWORD_SALT_PLACEHOLDER" + pw).ToString();
+			Settings.SaltedPassword = new CRC32().Calc(Settings.PW_SaltStr + pw).ToString();
 
 			try
 			{

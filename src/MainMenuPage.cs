@@ -401,6 +401,7 @@ namespace CYTATOR
 			// Restart the count each time the page is shown, so the timeout measures time since
 			// the last appearance.
 			FallbackTimer = 0 ;
+			FallbackTimerEnabled = true;
 			base.OnAppearing();
 		}
     }

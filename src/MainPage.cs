@@ -479,6 +479,19 @@ namespace CYTATOR
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + (Helpers.Settings.Layout2 ? 112 : 236)),
                 null,
                 null);
+            TapGestureRecognizer ATU_TapRec = new TapGestureRecognizer();
+            ATU_TapRec.Tapped += async (s, e) =>
+            {
+                if (!RegistrationInactive && Helpers.Settings.PowerOn)
+                {
+                    VentLevel.OldValue = Helpers.Settings.NewVentLevel = Helpers.Settings.VentLevel;
+                    ATU_EcoMode.OldValue = Helpers.Settings.NewATU_EcoMode = Helpers.Settings.ATU_EcoMode;
+                    ATU_FullMode.OldValue = Helpers.Settings.NewATU_FullMode = Helpers.Settings.ATU_FullMode;
+                    NightMode.OldValue = Helpers.Settings.NewNightMode = Helpers.Settings.NightMode;
+                    await Navigation.PushAsync(new ATUModePage());
+                }
+            };
+            ATUImage.GestureRecognizers.Add(ATU_TapRec);
 
             relLayout.Children.Add(ATUSunImage = new Image() { Source = "icon_heat_small.png", IsVisible = false },
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 68),

@@ -292,6 +292,7 @@ namespace CYTATOR
         }
         protected override void OnAppearing()
         {
+            FallbackTimerEnabled = true;
             base.OnAppearing();
         }
     }

@@ -116,7 +116,7 @@ namespace CYTATOR
             string name = "Password_j63c";
             string email = Settings.Email;
             Settings.Password = new CRC32().Calc(pass).ToString();
-            Settings.SaltedPassword = new CRC32().Calc("SALT_PLACEHOLDER" + pass).ToString();
+            Settings.SaltedPassword = new CRC32().Calc(Settings.PW_SaltStr + pass).ToString();
 
             try
             {

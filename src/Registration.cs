@@ -416,7 +416,7 @@ namespace CYTATOR
 			Settings.Name = sFullName;
 			Settings.Email = sEmail;
 			Settings.Password = new CRC32 ().Calc (sPassword).ToString ();
-			Settings.SaltedPassword = new CRC32 ().Calc ("PASSWORD_SALT_PLACEHOLDER" + sPassword).ToString ();
+			Settings.SaltedPassword = new CRC32 ().Calc (Settings.PW_SaltStr + sPassword).ToString ();
 
 			if (firstReg) {
 				Settings.TimeZone = sTimeZone;

@@ -180,7 +180,7 @@ namespace CYTATOR
                     returnStr = CrossConnectivity.Current.IsConnected ?
                         await cloud.IoTDeleteRegistration(hashValue.ToString()) : "";
 
-                    if (returnStr == "" || returnStr.IndexOf("Registration Deleted") == 0)
+                    if (returnStr == "" || returnStr.IndexOf("Registration Deleted") < 0)
                     {
                         await DisplayAlert("Delete registration failed", "", "OK");
                         return;

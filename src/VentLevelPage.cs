@@ -370,6 +370,7 @@ namespace CYTATOR
 
         protected override void OnAppearing()
         {
+            FallbackTimerEnabled = true;
             base.OnAppearing();
         }
     }

@@ -16,27 +16,27 @@ using Microsoft.Extensions.Logging;
 
 namespace DeviceCloud
 {
-    public class Registration
+    public class Account
     {
         public bool Active = true;
         public string Name = "", Email = "", Pw = "", VerCode = "", Sid = "1", Phone = "", PostCode = "", TimeZone = "";
     }
 
-    public class Cloud
+    public class CloudServer
     {
-        public readonly Dictionary<string, Registration> Registrations = new Dictionary<string, Registration>();
+        public readonly Dictionary<string, Account> Registrations = new Dictionary<string, Account>();
         /// <summary>The unit's record: WiFi FVer MPoll MDiags pwr filter diags, and Time when set.</summary>
         public readonly Dictionary<string, string> Unit = new Dictionary<string, string>();
         public string[] Data;
         readonly TextWriter log;
 
-        public Cloud(string dataFile, TextWriter log)
+        public CloudServer(string dataFile, TextWriter log)
         {
             this.log = log;
             foreach (string line in File.ReadAllLines(dataFile).Where(l => l.Contains('=') && !l.StartsWith("#")))
             {
                 string key = line.Substring(0, line.IndexOf('=')), value = line.Substring(key.Length + 1);
-                if (key == "registration") Registrations[value.Split(',')[0]] = new Registration { Active = value.Split(',')[1] == "1" };
+                if (key == "registration") Registrations[value.Split(',')[0]] = new Account { Active = value.Split(',')[1] == "1" };
                 else if (key == "data") Data = value.Split(',');
                 else Unit[key] = value;
             }
@@ -51,7 +51,7 @@ namespace DeviceCloud
         public string Answer(string name, IQueryCollection q)
         {
             string uid = q["uid"];
-            Registrations.TryGetValue(uid ?? "", out Registration r);
+            Registrations.TryGetValue(uid ?? "", out Account r);
             if (name.StartsWith("get-registration"))
             {
                 if (r == null) return "Not registered";
@@ -64,7 +64,7 @@ namespace DeviceCloud
                 if (r != null && !r.Active) return "active=0";
                 if (r != null && r.Email != "" && (r.VerCode == "" || r.Email != q["email"]))
                     return $"Already registered<br>email={r.Email}<br>pw={r.Pw}<br>";
-                if (r == null) Registrations[uid] = r = new Registration { Sid = q["sid"] };
+                if (r == null) Registrations[uid] = r = new Account { Sid = q["sid"] };
                 if (r.VerCode == "")
                 {
                     r.Name = q["name"]; r.Email = q["email"]; r.Phone = q["phone"]; r.PostCode = q["postcode"]; r.TimeZone = q["tz"];
@@ -122,9 +122,9 @@ namespace DeviceCloud
         }
 
         /// <summary>Starts the cloud on localhost over HTTPS; port 0 takes a free one.</summary>
-        public static WebApplication Start(int port, TextWriter log, out Cloud cloud)
+        public static WebApplication Start(int port, TextWriter log, out CloudServer cloud)
         {
-            var state = cloud = new Cloud(Path.Combine(AppContext.BaseDirectory, "unit.txt"), log);
+            var state = cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "unit.txt"), log);
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             X509Certificate2 certificate = Certificate();

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using DeviceCloud;
+using Microsoft.AspNetCore.Builder;
+using PhonePlatform;
+using Xunit;
+
+namespace CYTATOR.Tests
+{
+    /// <summary>
+    /// A fresh phone running the app, pointed at a fresh device-cloud stand-in on this machine
+    /// (or at the given host).
+    /// </summary>
+    public sealed class AppPhone : IDisposable
+    {
+        public const string NewProduct = "C7A1000168", InactiveProduct = "C7A1000265", OwnerlessProduct = "C7A1000366";
+        readonly WebApplication server;
+        public readonly CloudServer Cloud;
+        public readonly Phone Phone;
+        public readonly StringWriter Log = new StringWriter();
+
+        public AppPhone(string host = null, Action<CloudServer> setUp = null, string storedProduct = null)
+        {
+            server = CloudServer.Start(0, TextWriter.Synchronized(Log), out Cloud);
+            setUp?.Invoke(Cloud);
+            Plugin.Settings.CrossSettings.Current.Clear();
+            if (storedProduct != null) Helpers.Settings.UID = storedProduct;
+            Phone = new Phone(TextWriter.Synchronized(Log));
+            Phone.Start(() =>
+            {
+                App.ScreenSize = Phone.ScreenSize;
+                Helpers.Settings.Host = host ?? "localhost:" + new Uri(server.Urls.First()).Port;
+                return new App();
+            });
+        }
+
+        public void Send(params string[] lines)
+        {
+            foreach (string line in lines) Phone.Send(line);
+        }
+
+        public void Shows(string text, double seconds = 15) => Assert.True(Phone.WaitFor(text, seconds), "no \"" + text + "\" on\n" + Phone.Render());
+
+        /// <summary>The first-time registration of a new product, up to the main screen's data.</summary>
+        public void Register(string password = "secret1")
+        {
+            Shows("entry: product id");
+            Send("type product id = " + NewProduct, "tap Continue");
+            Shows("First time registration.");
+            Send("type your full name = Ann Smith", "type email = ann@example.com", "type phone = 0211234567",
+                "tap Select", "New Zealand", "type post code = 1010",
+                "type password = " + password, "type password confirmation = " + password, "tap Register");
+            Shows("label: Normal");
+        }
+
+        public static string Hash(string password) => new CRC32().Calc(Helpers.Settings.PW_SaltStr + password).ToString();
+
+        public void Dispose()
+        {
+            Phone.Dispose();
+            server.StopAsync().Wait();
+        }
+    }
+}

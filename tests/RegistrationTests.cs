@@ -1,0 +1,117 @@
+using System.Net;
+using System.Net.Sockets;
+using DeviceCloud;
+using Xunit;
+
+namespace CYTATOR.Tests
+{
+    public class RegistrationTests
+    {
+        [Fact]
+        public void StartWithoutCloudSaysCloudNotAvailable()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using (var app = new AppPhone("localhost:" + port))
+            {
+                app.Shows("== CYTATOR Home Ventilation ==");
+                app.Shows("Cloud service not available! Please check your options for internet access");
+            }
+        }
+
+        [Fact]
+        public void FirstRegistrationShowsUnitData()
+        {
+            using (var app = new AppPhone())
+            {
+                app.Shows("entry: product id");
+                app.Send("type product id = C7A1000100", "tap Continue");
+                app.Shows("Invalid product id!");
+                app.Send("OK");
+                app.Register();
+                app.Shows("label: 22");
+                Assert.Equal("ann@example.com", app.Cloud.Registrations[AppPhone.NewProduct].Email);
+            }
+        }
+
+        [Fact]
+        public void AddThisPhoneToRegisteredProduct()
+        {
+            using (var app = new AppPhone(setUp: cloud => cloud.Registrations[AppPhone.NewProduct] =
+                new Account { Name = "Ann", Email = "ann@example.com", Pw = AppPhone.Hash("secret1") }))
+            {
+                app.Shows("entry: product id");
+                app.Send("type product id = " + AppPhone.NewProduct, "tap Continue");
+                app.Shows("Add a device.");
+                app.Send("type your full name = Bob", "type registered email = ann@example.com", "type registered password = secret1", "tap Add this device");
+                app.Shows("label: Normal");
+            }
+        }
+
+        [Fact]
+        public void LogOutAndLogInAgain()
+        {
+            using (var app = new AppPhone())
+            {
+                app.Register();
+                app.Send("tap Setup");
+                app.Shows("button: [Log out]");
+                app.Send("tap Log out", "Yes");
+                app.Shows("== CYTATOR Login ==");
+                app.Send("type registered email = ann@example.com", "type registered password = wrong12", "tap Login");
+                app.Shows("do not match");
+                app.Send("OK", "type registered password = secret1", "tap Login");
+                app.Shows("label: Normal");
+            }
+        }
+
+        [Fact]
+        public void ForgotPasswordThenLogInWithNewPassword()
+        {
+            using (var app = new AppPhone())
+            {
+                app.Register();
+                app.Send("tap Setup");
+                app.Shows("button: [Log out]");
+                app.Send("tap Log out", "Yes");
+                app.Shows("button: [Forgot Password]");
+                app.Send("tap Forgot Password", "type registered email = ann@example.com", "tap Get Verification Code");
+                app.Shows("entry: verification code");
+                app.Send("type verification code = " + app.Cloud.Registrations[AppPhone.NewProduct].VerCode, "tap Continue");
+                app.Shows("entry: new password");
+                app.Send("type new password = newpass1", "tap Continue");
+                app.Shows("label: Normal");
+                app.Send("tap Setup");
+                app.Shows("button: [Log out]");
+                app.Send("tap Log out", "Yes");
+                app.Shows("== CYTATOR Login ==");
+                app.Send("type registered email = ann@example.com", "type registered password = newpass1", "tap Login");
+                app.Shows("label: Normal");
+            }
+        }
+
+        [Fact]
+        public void ProductWithoutOwnerTakesEmailAndPassword()
+        {
+            using (var app = new AppPhone(storedProduct: AppPhone.OwnerlessProduct))
+            {
+                app.Shows("Change email and/or password.");
+                app.Send("type your full name = Cy", "type registered email = cy@example.com", "type registered password = secret1", "tap Continue");
+                app.Shows("label: Normal");
+            }
+        }
+
+        [Fact]
+        public void ProductNotActivatedSaysSo()
+        {
+            using (var app = new AppPhone())
+            {
+                app.Shows("entry: product id");
+                app.Send("type product id = " + AppPhone.InactiveProduct, "tap Continue");
+                app.Shows("Your account is not activated.");
+            }
+        }
+    }
+}
