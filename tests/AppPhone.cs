@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using DeviceCloud;
 using Microsoft.AspNetCore.Builder;
 using PhonePlatform;
@@ -52,6 +54,24 @@ namespace CYTATOR.Tests
                 "tap Select", "New Zealand", "type post code = 1010",
                 "type password = " + password, "type password confirmation = " + password, "tap Register");
             Shows("label: Normal");
+        }
+
+        public void LogOut()
+        {
+            Send("tap Setup");
+            Shows("button: [Log out]");
+            Send("tap Log out", "Yes");
+            Shows("== CYTATOR Login ==");
+        }
+
+        /// <summary>A host on this machine where nothing listens.</summary>
+        public static string NoCloud()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "localhost:" + port;
         }
 
         public static string Hash(string password) => new CRC32().Calc(Helpers.Settings.PW_SaltStr + password).ToString();

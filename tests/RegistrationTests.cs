@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DeviceCloud;
 using Xunit;
 
@@ -10,11 +8,7 @@ namespace CYTATOR.Tests
         [Fact]
         public void StartWithoutCloudSaysCloudNotAvailable()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            using (var app = new AppPhone("localhost:" + port))
+            using (var app = new AppPhone(AppPhone.NoCloud()))
             {
                 app.Shows("== CYTATOR Home Ventilation ==");
                 app.Shows("Cloud service not available! Please check your options for internet access");
@@ -56,10 +50,7 @@ namespace CYTATOR.Tests
             using (var app = new AppPhone())
             {
                 app.Register();
-                app.Send("tap Setup");
-                app.Shows("button: [Log out]");
-                app.Send("tap Log out", "Yes");
-                app.Shows("== CYTATOR Login ==");
+                app.LogOut();
                 app.Send("type registered email = ann@example.com", "type registered password = wrong12", "tap Login");
                 app.Shows("do not match");
                 app.Send("OK", "type registered password = secret1", "tap Login");
@@ -73,20 +64,14 @@ namespace CYTATOR.Tests
             using (var app = new AppPhone())
             {
                 app.Register();
-                app.Send("tap Setup");
-                app.Shows("button: [Log out]");
-                app.Send("tap Log out", "Yes");
-                app.Shows("button: [Forgot Password]");
+                app.LogOut();
                 app.Send("tap Forgot Password", "type registered email = ann@example.com", "tap Get Verification Code");
                 app.Shows("entry: verification code");
                 app.Send("type verification code = " + app.Cloud.Registrations[AppPhone.NewProduct].VerCode, "tap Continue");
                 app.Shows("entry: new password");
                 app.Send("type new password = newpass1", "tap Continue");
                 app.Shows("label: Normal");
-                app.Send("tap Setup");
-                app.Shows("button: [Log out]");
-                app.Send("tap Log out", "Yes");
-                app.Shows("== CYTATOR Login ==");
+                app.LogOut();
                 app.Send("type registered email = ann@example.com", "type registered password = newpass1", "tap Login");
                 app.Shows("label: Normal");
             }
