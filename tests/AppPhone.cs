@@ -44,16 +44,18 @@ namespace CYTATOR.Tests
 
         public void Shows(string text, double seconds = 15) => Assert.True(Phone.WaitFor(text, seconds), "no \"" + text + "\" on\n" + Phone.Render());
 
+        public void Hides(string text) => Assert.True(System.Threading.SpinWait.SpinUntil(() => !Phone.Render().Contains(text), 10000), "still \"" + text + "\" on\n" + Phone.Render());
+
         /// <summary>The first-time registration of a new product, up to the main screen's data.</summary>
-        public void Register(string password = "secret1")
+        public void Register(string password = "secret1", string status = "label: Normal", params string[] form)
         {
             Shows("entry: product id");
             Send("type product id = " + NewProduct, "tap Continue");
             Shows("First time registration.");
-            Send("type your full name = Ann Smith", "type email = ann@example.com", "type phone = 0211234567",
-                "tap Select", "New Zealand", "type post code = 1010",
-                "type password = " + password, "type password confirmation = " + password, "tap Register");
-            Shows("label: Normal");
+            Send(form.Length > 0 ? form : new[] { "type your full name = Ann Smith", "type email = ann@example.com", "type phone = 0211234567",
+                "tap Select", "New Zealand", "type post code = 1010", "type password = " + password, "type password confirmation = " + password });
+            Send("tap Register");
+            Shows(status);
         }
 
         public void LogOut()
