@@ -98,5 +98,26 @@ namespace CYTATOR.Tests
                 app.Shows("Your account is not activated.");
             }
         }
+        [Theory]
+        [InlineData("your full name", " ", "Invalid full name!")]
+        [InlineData("email", "ann.example.com", "Invalid email!")]
+        [InlineData("phone", "021", "Invalid phone number!")]
+        [InlineData("post code", "101", "Post code too short (4+ char)!")]
+        [InlineData("password", "abc12", "Password too short (6+ char)!")]
+        [InlineData("password confirmation", "secret2", "Confirmation password does not match the password!")]
+        [InlineData("time zone", null, "No time zone selected!")]
+        public void RegistrationFormChecksEachField(string field, string value, string alert)
+        {
+            using (var app = new AppPhone())
+            {
+                var form = new System.Collections.Generic.List<string> { "type your full name = Ann", "type email = ann@example.com",
+                    "type phone = 0211234567", "type post code = 1010", "type password = secret1", "type password confirmation = secret1" };
+                form.RemoveAll(line => line.StartsWith("type " + field + " ="));
+                if (value != null) form.Add("type " + field + " = " + value);
+                if (field != "time zone") form.AddRange(new[] { "tap Select", "UTC" });
+                app.Register(status: alert, form: form.ToArray());
+                Assert.False(app.Cloud.Registrations.ContainsKey(AppPhone.NewProduct));
+            }
+        }
     }
 }
