@@ -47,13 +47,15 @@ namespace CYTATOR.Tests
         public void Hides(string text) => Assert.True(System.Threading.SpinWait.SpinUntil(() => !Phone.Render().Contains(text), 10000), "still \"" + text + "\" on\n" + Phone.Render());
 
         /// <summary>The first-time registration of a new product, up to the main screen's data.</summary>
-        public void Register(string password = "secret1", string status = "label: Normal", params string[] form)
+        public static readonly string[] Form = { "type your full name = Ann Smith", "type email = ann@example.com", "type phone = 0211234567",
+            "tap Select", "New Zealand", "type post code = 1010", "type password = secret1", "type password confirmation = secret1" };
+
+        public void Register(string status = "label: Normal", params string[] form)
         {
             Shows("entry: product id");
             Send("type product id = " + NewProduct, "tap Continue");
             Shows("First time registration.");
-            Send(form.Length > 0 ? form : new[] { "type your full name = Ann Smith", "type email = ann@example.com", "type phone = 0211234567",
-                "tap Select", "New Zealand", "type post code = 1010", "type password = " + password, "type password confirmation = " + password });
+            Send(form.Length > 0 ? form : Form);
             Send("tap Register");
             Shows(status);
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using DeviceCloud;
 using Xunit;
 
@@ -110,11 +111,9 @@ namespace CYTATOR.Tests
         {
             using (var app = new AppPhone())
             {
-                var form = new System.Collections.Generic.List<string> { "type your full name = Ann", "type email = ann@example.com",
-                    "type phone = 0211234567", "type post code = 1010", "type password = secret1", "type password confirmation = secret1" };
-                form.RemoveAll(line => line.StartsWith("type " + field + " ="));
+                var form = AppPhone.Form.Where(line => !line.StartsWith("type " + field + " =") &&
+                    (field != "time zone" || (line != "tap Select" && line != "New Zealand"))).ToList();
                 if (value != null) form.Add("type " + field + " = " + value);
-                if (field != "time zone") form.AddRange(new[] { "tap Select", "UTC" });
                 app.Register(status: alert, form: form.ToArray());
                 Assert.False(app.Cloud.Registrations.ContainsKey(AppPhone.NewProduct));
             }

@@ -19,7 +19,7 @@ namespace DeviceCloud
     public class Account
     {
         public bool Active = true;
-        public string Name = "", Email = "", Pw = "", VerCode = "", Sid = "1", Phone = "", PostCode = "", TimeZone = "";
+        public string Name = "", Email = "", Pw = "", VerCode = "", Sid = "1";
     }
 
     public class CloudServer
@@ -67,7 +67,7 @@ namespace DeviceCloud
                 if (r == null) Registrations[uid] = r = new Account { Sid = q["sid"] };
                 if (r.VerCode == "")
                 {
-                    r.Name = q["name"]; r.Email = q["email"]; r.Phone = q["phone"]; r.PostCode = q["postcode"]; r.TimeZone = q["tz"];
+                    r.Name = q["name"]; r.Email = q["email"];
                 }
                 r.Pw = q["pw"];
                 r.VerCode = "";
