@@ -1,6 +1,11 @@
 // Stand-in for the Plugin.Settings package (not served here): the phone's key/value store,
-// kept in memory for the life of the process. Only the members the app calls.
+// kept from one start to the next in settings.txt in the app's own folder (AppContext.BaseDirectory);
+// deleting that file starts the phone afresh. Only the members the app calls.
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using Plugin.Settings.Abstractions;
 
 namespace Plugin.Settings.Abstractions
@@ -19,12 +24,27 @@ namespace Plugin.Settings
 {
     public static class CrossSettings
     {
-        public static ISettings Current { get; } = new MemorySettings();
+        public static ISettings Current { get; } = new FileSettings();
     }
 
-    class MemorySettings : ISettings
+    class FileSettings : ISettings
     {
+        // One line a value: key, type and the value with its line breaks escaped, tab-separated.
+        static readonly string file = Path.Combine(AppContext.BaseDirectory, "settings.txt");
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public FileSettings()
+        {
+            if (!File.Exists(file)) return;
+            foreach (string[] line in File.ReadAllLines(file).Select(l => l.Split('\t')).Where(l => l.Length == 3))
+                values[line[0]] = Convert.ChangeType(Uri.UnescapeDataString(line[2]), Type.GetType(line[1]), CultureInfo.InvariantCulture);
+        }
+
+        void Save()
+        {
+            File.WriteAllLines(file, values.Where(v => v.Value != null).Select(v => v.Key + "\t" + v.Value.GetType().FullName + "\t"
+                + Uri.EscapeDataString(Convert.ToString(v.Value, CultureInfo.InvariantCulture))));
+        }
 
         public T GetValueOrDefault<T>(string key, T defaultValue)
         {
@@ -35,20 +55,29 @@ namespace Plugin.Settings
         public bool AddOrUpdateValue<T>(string key, T value)
         {
             lock (values)
+            {
                 values[key] = value;
+                Save();
+            }
             return true;
         }
 
         public void Remove(string key)
         {
             lock (values)
+            {
                 values.Remove(key);
+                Save();
+            }
         }
 
         public void Clear()
         {
             lock (values)
+            {
                 values.Clear();
+                Save();
+            }
         }
 
         public bool Contains(string key)
