@@ -36,7 +36,7 @@ namespace Plugin.Settings
         public FileSettings()
         {
             if (!File.Exists(file)) return;
-            foreach (string[] line in File.ReadAllLines(file).Select(l => l.Split('\t')).Where(l => l.Length == 3))
+            foreach (string[] line in File.ReadAllLines(file).Select(l => l.Split('\t')))
                 values[line[0]] = Convert.ChangeType(Uri.UnescapeDataString(line[2]), Type.GetType(line[1]), CultureInfo.InvariantCulture);
         }
 
