@@ -142,14 +142,15 @@ namespace DeviceCloud
             return app;
         }
 
-        // A self-signed certificate for localhost, made once, kept, and trusted by this user.
+        // A self-signed certificate for localhost, made once, kept, and trusted by this user. Its
+        // subject differs from CN=localhost, which a machine may already trust for another key.
         static X509Certificate2 Certificate()
         {
-            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "cytator-cloud", "localhost.pfx");
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "cytator-cloud", "cloud.pfx");
             if (!File.Exists(file))
             {
                 using RSA key = RSA.Create(2048);
-                var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var request = new CertificateRequest("CN=CYTATOR device cloud stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var names = new SubjectAlternativeNameBuilder();
                 names.AddDnsName("localhost");
                 request.CertificateExtensions.Add(names.Build());
