@@ -347,12 +347,13 @@ namespace CYTATOR
             //Let this page time out
             FallbackTimerEnabled = true;
             // Ticks once a second, and 60 ticks come to about a minute. While the page is hidden
-            // the callback returns true, which keeps the timer alive but paused. The counter is
-            // never reset, so time spent on this page adds up across visits.
+            // the timer stays alive but paused, until the hidden page has been popped and so has
+            // no parent. The counter is never reset, so time spent on this page adds up across
+            // visits.
             Device.StartTimer(TimeSpan.FromMilliseconds(1000), () =>
             {
                 if (FallbackTimerEnabled == false)
-                    return true;
+                    return Parent != null;
 
                 if (++FallbackTimer >= 60)
                 {

@@ -128,6 +128,7 @@ namespace CYTATOR
 					labelHeaderWeb,
 					labelHeader1,
 					labelHeader2,
+					labelHeader3,
 					labelHeader4,
 					labelHeader5,
 					labelHeader6,

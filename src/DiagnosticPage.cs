@@ -326,12 +326,12 @@ namespace CYTATOR
 	        Content = scrollView;
 
 	        UpdateTimerEnabled = true;
-	        // Returning true keeps the timer running for the life of the page; while it is hidden
-	        // the flag only skips the redraw.
+	        // While the page is hidden the flag only skips the redraw; the timer stops once the
+	        // hidden page has been popped and so has no parent.
 	        Device.StartTimer(TimeSpan.FromMilliseconds(2000), () =>
 	        {
 	            if (!UpdateTimerEnabled)
-	                return true;
+	                return Parent != null;
 
 	            FormatDisplay();
 
@@ -342,8 +342,8 @@ namespace CYTATOR
         void FormatDisplay()
         {
             // Nothing is drawn unless DiagnosticData has at least SeasonFlags + 1 fields, which
-            // covers every CloudDiags field read below. A field that is not an integer makes
-            // int.Parse throw.
+            // covers every CloudDiags field the older text reads. A field that is not an integer
+            // makes int.Parse throw.
             var cloudStatus = Helpers.Settings.DiagnosticData.Split(new char[] { ',' });
             var systemStatus = Helpers.Settings.CloudData.Split(new char[] { ',' });
 
@@ -361,10 +361,11 @@ namespace CYTATOR
 
                 // A Zone2Mode of 0 is shown as Zone1Mode, so motor 2 reports zone 1's mode.
                 int z2Mode = Helpers.Settings.Zone2Mode == 0 ? Helpers.Settings.Zone1Mode : Helpers.Settings.Zone2Mode;
-                // The Gen4 text also reads CloudData indices up to FilterPerUsed with no length
-                // check. Its format items are numbered by argument position, not by where they
-                // appear in the text; for example, {25} through {28} follow {24}.
-                if (Helpers.Settings.Gen4)
+                // The Gen4 text also reads DiagnosticData up to VOC and CloudData up to
+                // FilterPerUsed, so shorter data gets the older text. Its format items are numbered
+                // by argument position, not by where they appear in the text; for example, {25}
+                // through {28} follow {24}.
+                if (Helpers.Settings.Gen4 && cloudStatus.Length > (int)CloudDiags.VOC && systemStatus.Length > (int)SystemData.FilterPerUsed)
                 {
                     // Here a mode of 3 means Cooling, 2 means Heating and anything else Venting.
                     // The older text below maps 1 to Venting and anything else besides 2 to
@@ -397,7 +398,7 @@ namespace CYTATOR
                                 FormatHumidity(int.Parse(systemStatus[(int)SystemData.RoomHumidity])),
                                 FormatHumidity(int.Parse(systemStatus[(int)SystemData.RoofHumidity])),
                                 resetText,
-                                100 - int.Parse(systemStatus[(int)SystemData.FilterPerUsed])
+                                int.TryParse(systemStatus[(int)SystemData.FilterPerUsed], out int filterUsed) ? (100 - filterUsed).ToString() : "--"
                     );
                 }
                 else

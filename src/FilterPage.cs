@@ -251,14 +251,14 @@ namespace CYTATOR
             view.Content = stackLayout;
             Content = view;
 
-            // The timer keeps running for the life of the app because the callback always returns
-            // true. The flag only skips the refresh while the page is hidden.
+            // The flag only skips the refresh while the page is hidden; the timer stops once the
+            // hidden page has been popped and so has no parent.
             UpdateTimerEnabled = true;
             Device.StartTimer(TimeSpan.FromMilliseconds(2000), () =>
             {
                 if (UpdateTimerEnabled)
                     FormatDisplay();
-                return true;
+                return UpdateTimerEnabled || Parent != null;
             });
 
         }
@@ -270,15 +270,14 @@ namespace CYTATOR
             // Split the data from the cloud
             string[] tData = Settings.CloudData.Split(',');
             // Skips the update when the cloud data holds too few fields, for example an empty
-            // string that splits into a single element.
-            if (tData.Length > (byte)SystemData.FilterPerUsed)
+            // string that splits into a single element, or when the filter field is not a number.
+            if (tData.Length > (byte)SystemData.FilterPerUsed && int.TryParse(tData[(byte)SystemData.FilterPerUsed], out int filterUsed))
             {
                 //Diagnostics display
                 string diagStr = "";
                 // The field holds the percentage of filter used, so life is 100 minus it. A used
-                // value of 35 shows "Life: 65%". A field that is not numeric makes int.Parse throw
-                // inside the timer callback.
-                diagStr = string.Format("\n\n      Life: {0}%\n", 100 - int.Parse(tData[(byte)SystemData.FilterPerUsed]));
+                // value of 35 shows "Life: 65%".
+                diagStr = string.Format("\n\n      Life: {0}%\n", 100 - filterUsed);
                 DiagsLabel.Text = diagStr;
             }
         }

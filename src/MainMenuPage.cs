@@ -368,13 +368,14 @@ namespace CYTATOR
 
 			// One-second tick that counts up only while FallbackTimerEnabled is true. After 180
 			// counted ticks (about three minutes) it returns to the root page. Returning false
-			// stops this timer for good, so it never restarts for this page instance. Returning
-			// true keeps it alive while counting is paused.
+			// stops this timer for good, so it never restarts for this page instance. While
+			// counting is paused it stays alive until the hidden page has been popped and so has
+			// no parent.
 			Device.StartTimer(TimeSpan.FromMilliseconds(1000), () =>
 			{
 				if (!FallbackTimerEnabled)
 				{
-					return true;
+					return Parent != null;
 				}
 
 			FallbackTimer += 1;

@@ -1011,7 +1011,7 @@ namespace CYTATOR
             {
                 tempPS = htmlPage.Substring(ps + subStr.Length).Substring(0, htmlPage.Substring(ps + subStr.Length).IndexOf("\n"));
                 int newPollTime = int.Parse(tempPS);
-                if (Helpers.Settings.PollTime != newPollTime) PollTimer.Change(DeviceChangePending ? 5000 : Helpers.Settings.PollTime, DeviceChangePending ? 5000 : Helpers.Settings.PollTime);
+                if (Helpers.Settings.PollTime != newPollTime) PollTimer.Change(DeviceChangePending ? 5000 : newPollTime, DeviceChangePending ? 5000 : newPollTime);
                 Helpers.Settings.PollTime = newPollTime;
             }
             subStr = "Host=";
@@ -1079,9 +1079,10 @@ namespace CYTATOR
                 var TempArray = true;
                 foreach (string tstr in sd) if (tstr == "") TempArray = false;
                 byte TempByte;
-                // A record is used only if it has at least 25 fields and none of them is empty.
-                // Anything shorter or with blanks is ignored whole.
-                if (sd.Length >= 25 && TempArray)
+                // A record is used only if it has at least the 18 fields read below (an older
+                // unit's record) and none of them is empty. Anything shorter or with blanks is
+                // ignored whole.
+                if (sd.Length >= 18 && TempArray)
                 {
                     bool b = Helpers.Settings.Gen4;
                     Helpers.Settings.Gen4 = sd.Length > 18;

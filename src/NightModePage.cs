@@ -242,13 +242,13 @@ namespace CYTATOR
             scrView.Content = new StackLayout { Children = { relLayout } };
             Content = scrView;
 
-            // Ticks once a second for the page's lifetime. While FallbackTimerEnabled is false it
-            // returns true so the timer keeps running without counting. Once enabled, 60 counted
-            // ticks (about a minute) pop to the root page and return false, which stops the timer
-            // for good.
+            // Ticks once a second. While FallbackTimerEnabled is false the timer keeps running
+            // without counting, until the hidden page has been popped and so has no parent. Once
+            // enabled, 60 counted ticks (about a minute) pop to the root page and return false,
+            // which stops the timer for good.
             Device.StartTimer(TimeSpan.FromMilliseconds(1000), () =>
             {
-                if (FallbackTimerEnabled == false) return true;
+                if (FallbackTimerEnabled == false) return Parent != null;
 
                 if (++FallbackTimer >= 60)
                 {

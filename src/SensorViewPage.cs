@@ -270,12 +270,13 @@ namespace CYTATOR
             //* start a timer to update the display
 
             UpdateTimerEnabled = true;
-            // The callback always returns true, so the timer never stops. The flag only pauses
-            // refreshes while the page is hidden, and OnAppearing resumes them on the same timer.
+            // The flag only pauses refreshes while the page is hidden, and OnAppearing resumes
+            // them on the same timer; the timer stops once the hidden page has been popped and so
+            // has no parent.
             Device.StartTimer(TimeSpan.FromMilliseconds(2000), () =>
                 {
                     if (!UpdateTimerEnabled)
-                        return (true);
+                        return (Parent != null);
                     FormatDisplay();
                     return (true);
                 });
@@ -356,7 +357,7 @@ namespace CYTATOR
         protected override void OnDisappearing()
         {
             // Clearing this before the base call stops refreshes once the page is hidden, while
-            // the timer itself keeps running.
+            // the timer itself keeps running until the page has been popped.
             UpdateTimerEnabled = false;     //-> Turn off the update timer
 
             base.OnDisappearing();

@@ -213,7 +213,7 @@ namespace CYTATOR
             Content = scrollview;
             Device.StartTimer(TimeSpan.FromMilliseconds(2000), () =>
             {
-                if (!UpdateTimerEnabled) return true;
+                if (!UpdateTimerEnabled) return Parent != null;
                 FormatDisplay();
                 return true;
             });
@@ -246,6 +246,7 @@ namespace CYTATOR
 
         protected override void OnAppearing()
         {
+            UpdateTimerEnabled = true;
             base.OnAppearing();
         }
         #endregion
@@ -266,7 +267,7 @@ namespace CYTATOR
 
         bool UpdateTimerTick()
         {
-            if (!UpdateTimerEnabled) return true;
+            if (!UpdateTimerEnabled) return Parent != null;
             FormatDisplay();
             return true;
         }

@@ -343,10 +343,11 @@ namespace CYTATOR
             // Set up fallback timer
             Device.StartTimer(TimeSpan.FromMilliseconds(1000), () =>
             {
-                // While the flag is false the tick is skipped but true is returned, so the timer
-                // stays alive and the count is held rather than reset.
+                // While the flag is false the tick is skipped and the count is held rather than
+                // reset; the timer stays alive until the hidden page has been popped and so has
+                // no parent.
                 if (FallbackTimerEnabled == false)
-                    return true;
+                    return Parent != null;
 
                 // Counts one-second ticks and pops to the root after 60 of them, so about a minute
                 // without an up or down tap. Returning false stops the timer, so it fires the pop
@@ -363,7 +364,8 @@ namespace CYTATOR
         protected override void OnDisappearing()
         {
             // Clearing the flag stops the timer from counting or navigating after the page has
-            // left the screen. The timer itself keeps running.
+            // left the screen. The timer itself keeps running while the page is still on the
+            // navigation stack.
             FallbackTimerEnabled = false;
             base.OnDisappearing();
         }

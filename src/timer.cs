@@ -12,6 +12,7 @@ namespace CYTATOR
         public int Interval { get; set; }
         public int Reload { get; set; }
         public bool IsRunning { get; set; }
+        int runs;
 
         /// <summary>
         /// Event is fired every time the Interval is elapsed
@@ -53,9 +54,13 @@ namespace CYTATOR
 			if (!IsRunning)
 			{
 				IsRunning = true;
+				// A loop still waiting from before a Stop() ends once a later Start() has begun
+				// its own, so only one loop counts down.
+				int run = ++runs;
 				while (IsRunning)
 				{
 					await Task.Delay(250);
+					if (run != runs) break;
 
 					Interval -= 250;
 					if (Interval <= 0)

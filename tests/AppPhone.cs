@@ -78,6 +78,13 @@ namespace CYTATOR.Tests
             return "localhost:" + port;
         }
 
+        /// <summary>The page on show, held weakly.</summary>
+        public WeakReference ShownPage() => Phone.Invoke(() => new WeakReference(((Xamarin.Forms.NavigationPage)Xamarin.Forms.Application.Current.MainPage).CurrentPage));
+
+        /// <summary>Waits for a closed page to be let go, which its timers hold until they stop.</summary>
+        public static void Released(WeakReference page) =>
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !page.IsAlive; }, 10000), "a closed page is still held");
+
         public static string Hash(string password) => new CRC32().Calc(Helpers.Settings.PW_SaltStr + password).ToString();
 
         public void Dispose()

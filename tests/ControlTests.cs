@@ -12,9 +12,11 @@ namespace CYTATOR.Tests
                 app.Register();
                 app.Send("tap atu2_icon.png");
                 app.Shows("label: ATU Mode");
+                var page = app.ShownPage();
                 app.Send("tap Eco", "tap button_blue_home.png");
                 app.Shows("Change sent");
                 app.Shows("Change delivered", 20);
+                AppPhone.Released(page);
                 lock (app.Cloud) Assert.Equal(16 | 8, app.Cloud.Options1);
             }
         }

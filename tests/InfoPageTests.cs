@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace CYTATOR.Tests
@@ -19,11 +20,15 @@ namespace CYTATOR.Tests
                 {
                     app.Send("tap menu_button.png");
                     app.Shows("== Menu ==");
+                    var menu = app.ShownPage();
                     app.Send("tap " + item);
                     app.Shows("== " + page + " ==");
+                    var opened = app.ShownPage();
                     foreach (string text in shown.Split('|')) app.Shows(text);
                     app.Send("tap button_blue_home.png");
                     app.Shows("== CYTATOR Home Ventilation ==");
+                    AppPhone.Released(menu);
+                    AppPhone.Released(opened);
                 }
             }
         }
@@ -36,8 +41,43 @@ namespace CYTATOR.Tests
                 app.Register();
                 app.Send("tap 21");
                 app.Shows("== Diagnostics ==");
+                var page = app.ShownPage();
                 app.Shows("Set: 22C - Vent: 3 - Reset: 3, 1");
                 app.Shows("Internet: Yes, Filter: 65%");
+                app.Send("back");
+                app.Shows("== CYTATOR Home Ventilation ==");
+                AppPhone.Released(page);
+            }
+        }
+
+        [Theory]
+        [InlineData(18)]
+        [InlineData(20)]
+        public void OlderOrShortRecordShowsDataAndTheOlderDiagnostics(int fields)
+        {
+            using (var app = new AppPhone(setUp: cloud => cloud.Data = cloud.Data.Take(fields).ToArray()))
+            {
+                app.Register(status: "label: 22\nimage: vent_base.png\nlabel: 3\nlabel: 21\nlabel: 28");
+                app.Send("tap 21");
+                app.Shows("Set: 22C - Vent: 3\nKeypad: 21C");
+            }
+        }
+
+        [Fact]
+        public void FilterFieldNotANumberLeavesOutFilterLife()
+        {
+            using (var app = new AppPhone(setUp: cloud => cloud.Data[23] = "35.5"))
+            {
+                app.Register();
+                app.Send("tap 21");
+                app.Shows("Internet: Yes, Filter: --%");
+                app.Send("back");
+                app.Shows("== CYTATOR Home Ventilation ==");
+                app.Send("tap menu_button.png");
+                app.Shows("== Menu ==");
+                app.Send("tap Filter");
+                app.Shows("== Filter ==");
+                Assert.DoesNotContain("Life:", app.Phone.Render());
             }
         }
 

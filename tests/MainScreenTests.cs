@@ -44,7 +44,7 @@ namespace CYTATOR.Tests
         }
 
         [Theory]
-        [InlineData(24, "0")]
+        [InlineData(17, "0")]
         [InlineData(25, "")]
         public void ShortOrBlankRecordIsIgnoredWhole(int fields, string last)
         {
