@@ -80,10 +80,16 @@ namespace CYTATOR
             try
             {
                 // Get the verification code from the cloud
-                string dStr = "&email=" + myEmail;
-                // When offline the code is left empty. That skips the failure check, and the page
-                // still moves on to code entry.
+                string dStr = "&email=" + Uri.EscapeDataString(myEmail);
+                // When offline, or when the cloud does not answer, the code is left empty and no
+                // code has been sent.
                 string vCode = Plugin.Connectivity.CrossConnectivity.Current.IsConnected ? (await CloudAccess.IoTGetVerificationCode(dStr)) : "";
+                if (vCode == "")
+                {
+                    await DisplayAlert("Forgot Password", "No cloud service available. Please try again later.", "OK");
+                    continueButton.IsEnabled = true;
+                    return;
+                }
                 // Only a reply containing "fail" counts as a rejected e-mail. Any other reply
                 // moves on.
                 if ((vCode != "") && (vCode.IndexOf("fail") >= 0))

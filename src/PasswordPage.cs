@@ -120,7 +120,7 @@ namespace CYTATOR
 
             try
             {
-                string rs = ("&name=" + name + "&email=" + email + "&phone=&postcode=&tz=&pw="
+                string rs = ("&name=" + name + "&email=" + Uri.EscapeDataString(email) + "&phone=&postcode=&tz=&pw="
                             + Settings.SaltedPassword);
 
                 string regback = (CrossConnectivity.Current.IsConnected) ?

@@ -423,7 +423,7 @@ namespace CYTATOR
 			}
 
 			try {
-				string requestData = "&name=" + sFullName + "&email=" + sEmail + "&phone=" + sPhone + "&postcode=" + sPostCode + "&tz=" + sTimeZone + "&pw=" + Settings.SaltedPassword;
+				string requestData = "&name=" + Uri.EscapeDataString (sFullName) + "&email=" + Uri.EscapeDataString (sEmail) + "&phone=" + sPhone + "&postcode=" + sPostCode + "&tz=" + sTimeZone + "&pw=" + Settings.SaltedPassword;
 
 				string response = (CrossConnectivity.Current.IsConnected ? await CloudAccess.IoTRegister (requestData) : "");
 

@@ -32,6 +32,18 @@ namespace CYTATOR.Tests
         }
 
         [Fact]
+        public void RegistrationSendsNameAndEmailWhole()
+        {
+            using (var app = new AppPhone())
+            {
+                app.Register("label: Normal", AppPhone.Form.Select(line => line
+                    .Replace("Ann Smith", "Ann & Bob Smith").Replace("ann@", "ann+home@")).ToArray());
+                var account = app.Cloud.Registrations[AppPhone.NewProduct];
+                Assert.Equal(("Ann & Bob Smith", "ann+home@example.com"), (account.Name, account.Email));
+            }
+        }
+
+        [Fact]
         public void AddThisPhoneToRegisteredProduct()
         {
             using (var app = new AppPhone(setUp: cloud => cloud.Registrations[AppPhone.NewProduct] =
@@ -59,21 +71,23 @@ namespace CYTATOR.Tests
             }
         }
 
-        [Fact]
-        public void ForgotPasswordThenLogInWithNewPassword()
+        [Theory]
+        [InlineData("ann@example.com")]
+        [InlineData("ann+home@example.com")]
+        public void ForgotPasswordThenLogInWithNewPassword(string email)
         {
             using (var app = new AppPhone())
             {
-                app.Register();
+                app.Register("label: Normal", AppPhone.Form.Select(line => line.Replace("ann@example.com", email)).ToArray());
                 app.LogOut();
-                app.Send("tap Forgot Password", "type registered email = ann@example.com", "tap Get Verification Code");
+                app.Send("tap Forgot Password", "type registered email = " + email, "tap Get Verification Code");
                 app.Shows("entry: verification code");
                 app.Send("type verification code = " + app.Cloud.Registrations[AppPhone.NewProduct].VerCode, "tap Continue");
                 app.Shows("entry: new password");
                 app.Send("type new password = newpass1", "tap Continue");
                 app.Shows("label: Normal");
                 app.LogOut();
-                app.Send("type registered email = ann@example.com", "type registered password = newpass1", "tap Login");
+                app.Send("type registered email = " + email, "type registered password = newpass1", "tap Login");
                 app.Shows("label: Normal");
             }
         }
