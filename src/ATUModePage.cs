@@ -30,7 +30,7 @@ namespace CYTATOR
             Title = "ATU Mode";
             BackgroundColor = Color.FromHex("f5f4f4");
 
-            CYTATOR.Helpers.Settings.PageReturnCode = 6;
+            CYTATOR.Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.SETTINGS;
 
             var Win_H = App.ScreenSize.Height;
             var Win_W = App.ScreenSize.Width;

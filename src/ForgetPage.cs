@@ -18,7 +18,7 @@ namespace CYTATOR
             Title = "Forgot Password";
             // Resets the shared return code each time the page is built, so a code from earlier
             // navigation is not carried over.
-            Settings.PageReturnCode = 0;
+            Settings.PageReturnCode = (int)PageReturnCode.UNKNOWN;
 
             var imgLogo = new Image { Margin = 10, Source = "cytator_logo.png" };
             imgLogo.HeightRequest = 110;

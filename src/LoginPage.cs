@@ -62,11 +62,11 @@ namespace CYTATOR
 			CloudAccess = new Cloud();
 			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<iOS>(), true);
 
-			Login = Settings.UID != "xxsxxsxxsxx" && Settings.UID != "" && Settings.Email != "" && Settings.RegMode != 0;
+			Login = Settings.UID != "xxsxxsxxsxx" && Settings.UID != "" && Settings.Email != "" && Settings.RegMode != (int)RegistrationMode.RESET;
 
 			Title = (Login) ? "CYTATOR Login" : "CYTATOR Registration";
 
-			Settings.PageReturnCode = 0;
+			Settings.PageReturnCode = (int)PageReturnCode.UNKNOWN;
 
 			if (Login)
 			{
@@ -235,8 +235,8 @@ namespace CYTATOR
 						loginButton.IsEnabled = true;
 						return;
 					case RegisteredState.Registered:
-						Settings.RegMode = 4;
-						Settings.PageReturnCode = 4;
+						Settings.RegMode = (int)RegistrationMode.REGISTERED;
+						Settings.PageReturnCode = (int)PageReturnCode.REGISTRATION;
 						await Navigation.PopModalAsync();
 						break;
 				}
@@ -298,27 +298,27 @@ namespace CYTATOR
 			switch (state)
 			{
 				case RegisteredState.AlreadyRegistered:
-					Settings.RegMode = 2;
+					Settings.RegMode = (int)RegistrationMode.ADD;
 					break;
 				case RegisteredState.Inactive:
 					await DisplayAlert("Registration", "Your account is not activated. Please contact CYTATOR to activate your account.", "OK");
 					continueButton.IsEnabled = true;
 					return;
 				case RegisteredState.Registered:
-					Settings.RegMode = 4;
-					Settings.PageReturnCode = 4;
+					Settings.RegMode = (int)RegistrationMode.REGISTERED;
+					Settings.PageReturnCode = (int)PageReturnCode.REGISTRATION;
 					await Navigation.PopModalAsync();
 					continueButton.IsEnabled = true;
 					return;
 				case RegisteredState.NotRegistered:
-					Settings.RegMode = 1;
+					Settings.RegMode = (int)RegistrationMode.NEW;
 					break;
 				default:
 					await DisplayAlert("Registration", "Cloud service not available! Please check your options for internet access", "OK");
 					continueButton.IsEnabled = true;
 					return;
 			}
-			Settings.PageReturnCode = 2;
+			Settings.PageReturnCode = (int)PageReturnCode.REGISTER_NEW;
 			await Navigation.PopModalAsync();
 
 			continueButton.IsEnabled = true;

@@ -21,9 +21,9 @@ namespace CYTATOR
             Title = "Menu";
 			BackgroundColor = Color.FromHex("f5f4f4");
 
-			// Set on construction, so the code 6 marks the menu as the last page built, even
+			// Set on construction, so SETTINGS marks the menu as the last page built, even
 			// before it appears.
-			CYTATOR.Helpers.Settings.PageReturnCode = 6; //menu page
+			CYTATOR.Helpers.Settings.PageReturnCode = (int)PageReturnCode.SETTINGS; //menu page
 
 			// Work from the portrait dimensions. After the swap, height is always the longer side,
 			// whatever orientation the app started in.

@@ -893,17 +893,17 @@ namespace CYTATOR
                 break;
                 case RegisteredState.NotRegistered:
                 case RegisteredState.AlreadyRegistered:
-                    // RegMode 0 marks a fresh device. An already-registered account with no email
-                    // gets RegMode 3, which opens the registration form instead of login.
-                    if (thisRegistrationStatus == RegisteredState.NotRegistered) Helpers.Settings.RegMode = 0;
-                    else if (registration.Email == "") Helpers.Settings.RegMode = 3;
+                    // RESET marks a fresh device. An already-registered account with no email
+                    // gets CHANGE, which opens the registration form instead of login.
+                    if (thisRegistrationStatus == RegisteredState.NotRegistered) Helpers.Settings.RegMode = (int)Helpers.RegistrationMode.RESET;
+                    else if (registration.Email == "") Helpers.Settings.RegMode = (int)Helpers.RegistrationMode.CHANGE;
                     bool AlreadyRegistered = thisRegistrationStatus == RegisteredState.AlreadyRegistered;
                     PollTimerEnabled = false;
                     SetCloudStatus(AlreadyRegistered ? "Login or add new device required" : "This device is not registered! Please fill out the registration form to register");
                     Helpers.Settings.CloudStatus = 2;
                     SetCloudStatusIcon(2);
                     NavigationPage page;
-                    if (Helpers.Settings.RegMode == 3)
+                    if (Helpers.Settings.RegMode == (int)Helpers.RegistrationMode.CHANGE)
                         page = new NavigationPage(new RegistrationPage())
                         {
                             BarTextColor = Color.White,
@@ -1694,20 +1694,20 @@ namespace CYTATOR
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // Each case resets the return code to 1 before acting, so a later reappearance does
+            // Each case resets the return code to MAIN before acting, so a later reappearance does
             // not repeat the action.
             switch ((Helpers.PageReturnCode)Helpers.Settings.PageReturnCode)
             {
                 case Helpers.PageReturnCode.LOGIN:
-                    Helpers.Settings.PageReturnCode = 1;
+                    Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.MAIN;
                     Login();
                     break;
                 case Helpers.PageReturnCode.REGISTER_NEW:
-                    Helpers.Settings.PageReturnCode = 1;
+                    Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.MAIN;
                     NewRegistration();
                     break;
                 case Helpers.PageReturnCode.REGISTRATION:
-                    Helpers.Settings.PageReturnCode = 1;
+                    Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.MAIN;
                     // After a registration, polling starts at 2 s and one fetch is allowed
                     // regardless of network type.
                     PollTimer.Interval = 2000;
@@ -1719,7 +1719,7 @@ namespace CYTATOR
                     SetPowerState();
                     break;
                 case Helpers.PageReturnCode.SETTINGS:
-                    Helpers.Settings.PageReturnCode = 1;
+                    Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.MAIN;
                     if (!RegistrationInactive)
                     {
                         // Only settings the child page actually changed are queued for sending;

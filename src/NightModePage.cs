@@ -27,7 +27,7 @@ namespace CYTATOR
             this.BackgroundColor = Color.FromHex("f5f4f4");
 
 
-            Helpers.Settings.PageReturnCode = 6;
+            Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.SETTINGS;
 
             double ScreenWidth = App.ScreenSize.Height;  // Since this is written for landscape, Width and Height are reversed
             double ScreenHeight = App.ScreenSize.Width;

@@ -28,7 +28,7 @@ namespace CYTATOR
             CloudAccess = new Cloud();
             this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUseSafeArea(true);
             Title = "Set Password";
-            Settings.PageReturnCode = 0;
+            Settings.PageReturnCode = (int)PageReturnCode.UNKNOWN;
             var buttonHeight = 20;
             if (Device.RuntimePlatform == "WinRT") buttonHeight = 38;
 
@@ -175,8 +175,8 @@ namespace CYTATOR
                     registerButton.IsEnabled = true;
                     return;
                 }
-                Settings.RegMode = 4;
-                Settings.PageReturnCode = 4;
+                Settings.RegMode = (int)RegistrationMode.REGISTERED;
+                Settings.PageReturnCode = (int)PageReturnCode.REGISTRATION;
                 await Navigation.PopModalAsync();
             }
             catch (Exception)

@@ -182,15 +182,15 @@ namespace CYTATOR
 			On<iOS> ().SetUseSafeArea (true);
 			Title = "CYTATOR Registration";
 
-			Settings.PageReturnCode = 0;
+			Settings.PageReturnCode = (int)PageReturnCode.UNKNOWN;
 
 			int entryHeight = 20;
 			if (Device.RuntimePlatform == "WinRT") {
 				entryHeight = 38;
 			}
 
-			firstReg = (Settings.RegMode == 1);
-			changeReg = (Settings.RegMode == 3);
+			firstReg = (Settings.RegMode == (int)RegistrationMode.NEW);
+			changeReg = (Settings.RegMode == (int)RegistrationMode.CHANGE);
 
 			string firstMessage;
 			if (firstReg) {
@@ -474,8 +474,8 @@ namespace CYTATOR
 					return;
 				}
 
-				Settings.RegMode = 4;
-				Settings.PageReturnCode = 4;
+				Settings.RegMode = (int)RegistrationMode.REGISTERED;
+				Settings.PageReturnCode = (int)PageReturnCode.REGISTRATION;
 
 				await Navigation.PopModalAsync ();
 			} catch (System.Exception ex) {

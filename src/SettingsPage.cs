@@ -21,7 +21,7 @@ namespace CYTATOR
 
             Title = "Settings";
 
-            Helpers.Settings.PageReturnCode = 6;
+            Helpers.Settings.PageReturnCode = (int)PageReturnCode.SETTINGS;
 
             ToolbarItems.Add(new ToolbarItem { Text = "About", Command = new Command(() => {
                 ToolbarOnSelect("about");
@@ -135,7 +135,7 @@ namespace CYTATOR
                 Helpers.Settings.SaltedPassword = s;
                 Helpers.Settings.Password = s;
 
-                Helpers.Settings.PageReturnCode = 3;
+                Helpers.Settings.PageReturnCode = (int)PageReturnCode.LOGIN;
                 await Navigation.PopAsync();
             }
         }
@@ -149,9 +149,9 @@ namespace CYTATOR
             if (answer == true)
             {
                 Helpers.Settings.UID = UIDTemp = "xxsxxsxxsxx";
-                Helpers.Settings.RegMode = 0;
+                Helpers.Settings.RegMode = (int)RegistrationMode.RESET;
 
-                Helpers.Settings.PageReturnCode = 3;
+                Helpers.Settings.PageReturnCode = (int)PageReturnCode.LOGIN;
                 await Navigation.PopAsync();
             }
         }
@@ -196,9 +196,9 @@ namespace CYTATOR
                 Helpers.Settings.SaltedPassword = emptyString;
                 Helpers.Settings.Password = emptyString;
                 Helpers.Settings.Email = "";
-                Helpers.Settings.RegMode = 0;
+                Helpers.Settings.RegMode = (int)RegistrationMode.RESET;
 
-                Helpers.Settings.PageReturnCode = 3;
+                Helpers.Settings.PageReturnCode = (int)PageReturnCode.LOGIN;
                 await Navigation.PopAsync();
             }
         }

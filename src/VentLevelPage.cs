@@ -25,7 +25,7 @@ namespace CYTATOR
             BackgroundColor = Color.FromHex("f5f4f4");
 
             // Records this page's code in settings as it is built.
-            Helpers.Settings.PageReturnCode = 6;
+            Helpers.Settings.PageReturnCode = (int)Helpers.PageReturnCode.SETTINGS;
 
             // Calculate scaling
             double longEdge = App.ScreenSize.Height, shortEdge = App.ScreenSize.Width;
