@@ -49,37 +49,37 @@ namespace CYTATOR
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader1 = new Label {
+			Label labelWebsite = new Label {
 				Text = "Website: www.homeventilation.example",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader2 = new Label {
+			Label labelPhoneNZ = new Label {
 				Text = "Phone: (NZ) 0800 555 123",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader3 = new Label {
+			Label labelPhoneAUS = new Label {
 				Text = "Phone: (AUS) 1800 555 123",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader4 = new Label {
+			Label labelGap = new Label {
 				Text = " ",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader5 = new Label {
+			Label labelVersion = new Label {
                 Text = "Version "+GetBuildNumber(),
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader6 = new Label {
+			Label labelProductID = new Label {
 				Text = "Product ID "+CYTATOR.Helpers.Settings.UID,
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
@@ -87,25 +87,25 @@ namespace CYTATOR
 
 			// Only the text from index 12 onward is shown; a shorter SoftVer (before any cloud
 			// data) is shown whole.
-			Label labelHeader7 = new Label {
+			Label labelSoftwareVersion = new Label {
 				Text = "Display software version  "+(CYTATOR.Helpers.Settings.SoftVer.Length > 12 ? CYTATOR.Helpers.Settings.SoftVer.Substring(12) : CYTATOR.Helpers.Settings.SoftVer),
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader8 = new Label {
+			Label labelCopyright = new Label {
 				Text = "Copyright © 2025",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader9 = new Label {
+			Label labelCompany = new Label {
 				Text = "by Sample Software Ltd",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
 			};
 
-			Label labelHeader10 = new Label {
+			Label labelRights = new Label {
 				Text = "All rights reserved",
 				FontSize = 14,
 				HorizontalOptions = LayoutOptions.Center,
@@ -115,9 +115,9 @@ namespace CYTATOR
 
 			// The scroll view lets the fixed stack of labels fit on short screens and in
 			// landscape.
-			ScrollView SV1 = new ScrollView();
+			ScrollView scrollView = new ScrollView();
 			// Only labels listed in Children appear on screen; child order sets the display order.
-			StackLayout SL1 = new StackLayout
+			StackLayout stackLayout = new StackLayout
 			{
                 Padding = new Thickness(10, 10, 10, 10),
                 Spacing = 2,
@@ -126,20 +126,20 @@ namespace CYTATOR
 					logo,
 					labelHeader,
 					labelHeaderWeb,
-					labelHeader1,
-					labelHeader2,
-					labelHeader3,
-					labelHeader4,
-					labelHeader5,
-					labelHeader6,
-					labelHeader7,
-					labelHeader8,
-					labelHeader9,
-					labelHeader10
+					labelWebsite,
+					labelPhoneNZ,
+					labelPhoneAUS,
+					labelGap,
+					labelVersion,
+					labelProductID,
+					labelSoftwareVersion,
+					labelCopyright,
+					labelCompany,
+					labelRights
 				}
 			};
-            SV1.Content = SL1;
-            Content = SV1;
+            scrollView.Content = stackLayout;
+            Content = scrollView;
 
         }
         /// <summary>

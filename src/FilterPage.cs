@@ -215,11 +215,11 @@ namespace CYTATOR
             homeBtn.GestureRecognizers.Add(goHomeGesture);
 
             // (?) help button
-            var msgBtn = new Image
+            var helpBtn = new Image
             {
                 Source = "button_blue_help.png"
             };
-            relLayout.Children.Add(msgBtn,
+            relLayout.Children.Add(helpBtn,
                 Constraint.RelativeToView(MainImage, (parent, sibling) =>
                 {
                     // The help button sits 117 units to the right of the home button on the same
@@ -231,15 +231,15 @@ namespace CYTATOR
                     return sibling.Y + 267;
                 })
             );
-            var goMsgsGesture2 = new TapGestureRecognizer();
-            goMsgsGesture2.Tapped += async (s, e) =>
+            var goHelpGesture = new TapGestureRecognizer();
+            goHelpGesture.Tapped += async (s, e) =>
             {
                 // The help text is passed through Settings, which the help page is expected to
                 // read when it is shown.
                 Settings.HelpText = "This screen shows the filter life remaining as a percentage from 0 to 100.";
                 await Navigation.PushAsync(new ShowHelpPage());
             };
-            msgBtn.GestureRecognizers.Add(goMsgsGesture2);
+            helpBtn.GestureRecognizers.Add(goHelpGesture);
 
             //Format the display
             FormatDisplay();

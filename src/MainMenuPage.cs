@@ -142,7 +142,7 @@ namespace CYTATOR
 			label_back.GestureRecognizers.Add(gestureButton_back);
 
 			//------------------ventilation level---------------
-			var themed_button_1 = new Xamarin.Forms.Image
+			var button_ventLevel = new Xamarin.Forms.Image
 			{
 				Source = ImageSource.FromFile("button_grey.png"),
 
@@ -151,20 +151,20 @@ namespace CYTATOR
 			// Buttons sit at fixed design offsets below the image origin (58, 110, 162, 214, then
 			// 267 for home and help). Spacing is about 52 units, and the layout Scale enlarges
 			// them.
-			relLayout.Children.Add(themed_button_1,
+			relLayout.Children.Add(button_ventLevel,
 					               Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 5),
 			                       Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + 58),
 					               null,
 			                       null);
 
-			var gestureButton_1 = new TapGestureRecognizer();
-			gestureButton_1.Tapped += async (s, e) =>
+			var gestureButton_ventLevel = new TapGestureRecognizer();
+			gestureButton_ventLevel.Tapped += async (s, e) =>
 			{
 				await Navigation.PushAsync(new VentLevelPage());
 			};
-			themed_button_1.GestureRecognizers.Add(gestureButton_1);
+			button_ventLevel.GestureRecognizers.Add(gestureButton_ventLevel);
 
-			var label_1 = new DipLabel
+			var label_ventLevel = new DipLabel
 			                       {
 				                       Text = "Ventilation Level",
 				                       TextColor = Color.White,
@@ -174,37 +174,37 @@ namespace CYTATOR
 				                       FontSize = 18
 			                       };
 
-			relLayout.Children.Add(label_1,
-			                       Constraint.RelativeToView(themed_button_1, (parent, sibling) => sibling.X),
-			                       Constraint.RelativeToView(themed_button_1, (parent, sibling) => sibling.Y),
-					               Constraint.RelativeToView(themed_button_1, (parent, sibling) => sibling.Width),
-			                       Constraint.RelativeToView(themed_button_1, (parent, sibling) => sibling.Height)
+			relLayout.Children.Add(label_ventLevel,
+			                       Constraint.RelativeToView(button_ventLevel, (parent, sibling) => sibling.X),
+			                       Constraint.RelativeToView(button_ventLevel, (parent, sibling) => sibling.Y),
+					               Constraint.RelativeToView(button_ventLevel, (parent, sibling) => sibling.Width),
+			                       Constraint.RelativeToView(button_ventLevel, (parent, sibling) => sibling.Height)
 			                      );
 
-			label_1.GestureRecognizers.Add(gestureButton_1);
+			label_ventLevel.GestureRecognizers.Add(gestureButton_ventLevel);
 
 			//------------------night mode---------------
-			var themed_button_2 = new Xamarin.Forms.Image
+			var button_nightMode = new Xamarin.Forms.Image
 			{
 				Source = ImageSource.FromFile("button_grey.png"),
 
 			};
 
-			relLayout.Children.Add(themed_button_2,
+			relLayout.Children.Add(button_nightMode,
 					               Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 5),
 			                       Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + 110),
 					               null,
 			                       null);
 
-			var gestureButton_2 = new TapGestureRecognizer();
-			gestureButton_2.Tapped += async (s, e) =>
+			var gestureButton_nightMode = new TapGestureRecognizer();
+			gestureButton_nightMode.Tapped += async (s, e) =>
 			{
 				await Navigation.PushAsync(new NightModePage());
 			};
 
-			themed_button_2.GestureRecognizers.Add(gestureButton_2);
+			button_nightMode.GestureRecognizers.Add(gestureButton_nightMode);
 
-			var label_2 = new DipLabel
+			var label_nightMode = new DipLabel
 			                       {
 				                       Text = "Night Mode",
 				                       TextColor = Color.White,
@@ -214,31 +214,31 @@ namespace CYTATOR
 				                       FontSize = 18
 			                       };
 
-			relLayout.Children.Add(label_2,
-			                       Constraint.RelativeToView(themed_button_2, (parent, sibling) => sibling.X),
-			                       Constraint.RelativeToView(themed_button_2, (parent, sibling) => sibling.Y),
-					               Constraint.RelativeToView(themed_button_2, (parent, sibling) => sibling.Width),
-			                       Constraint.RelativeToView(themed_button_2, (parent, sibling) => sibling.Height)
+			relLayout.Children.Add(label_nightMode,
+			                       Constraint.RelativeToView(button_nightMode, (parent, sibling) => sibling.X),
+			                       Constraint.RelativeToView(button_nightMode, (parent, sibling) => sibling.Y),
+					               Constraint.RelativeToView(button_nightMode, (parent, sibling) => sibling.Width),
+			                       Constraint.RelativeToView(button_nightMode, (parent, sibling) => sibling.Height)
 			                      );
 
-			label_2.GestureRecognizers.Add(gestureButton_2);
+			label_nightMode.GestureRecognizers.Add(gestureButton_nightMode);
 
 			//------------------sensor info---------------
-			var themed_button_3 = new Xamarin.Forms.Image
+			var button_sensorInfo = new Xamarin.Forms.Image
 			{
 				Source = ImageSource.FromFile("button_grey.png"),
 
 			};
-			relLayout.Children.Add(themed_button_3,
+			relLayout.Children.Add(button_sensorInfo,
 					               Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 5),
 			                       Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + 162),
 					               null,
 			                       null);
 
-			var gestureButton_3 = new TapGestureRecognizer();
+			var gestureButton_sensorInfo = new TapGestureRecognizer();
 			// ATUInstalled is checked at tap time, so without the sensor unit the button does
 			// nothing.
-			gestureButton_3.Tapped += async (s, e) =>
+			gestureButton_sensorInfo.Tapped += async (s, e) =>
 			{
                 if (Settings.ATUInstalled)
                 {
@@ -246,9 +246,9 @@ namespace CYTATOR
                 }
 			};
 
-			themed_button_3.GestureRecognizers.Add(gestureButton_3);
+			button_sensorInfo.GestureRecognizers.Add(gestureButton_sensorInfo);
 
-			var label_3 = new DipLabel
+			var label_sensorInfo = new DipLabel
 			                       {
 				                       Text = "Sensor Info",
 				                       TextColor = Settings.ATUInstalled ? Color.White : Color.LightGray,
@@ -258,37 +258,37 @@ namespace CYTATOR
 			                           FontSize = 18
 			                       };
 
-			relLayout.Children.Add(label_3,
-			                       Constraint.RelativeToView(themed_button_3, (parent, sibling) => sibling.X),
-			                       Constraint.RelativeToView(themed_button_3, (parent, sibling) => sibling.Y),
-					               Constraint.RelativeToView(themed_button_3, (parent, sibling) => sibling.Width),
-			                       Constraint.RelativeToView(themed_button_3, (parent, sibling) => sibling.Height)
+			relLayout.Children.Add(label_sensorInfo,
+			                       Constraint.RelativeToView(button_sensorInfo, (parent, sibling) => sibling.X),
+			                       Constraint.RelativeToView(button_sensorInfo, (parent, sibling) => sibling.Y),
+					               Constraint.RelativeToView(button_sensorInfo, (parent, sibling) => sibling.Width),
+			                       Constraint.RelativeToView(button_sensorInfo, (parent, sibling) => sibling.Height)
 			                      );
 
-			label_3.GestureRecognizers.Add(gestureButton_3);
+			label_sensorInfo.GestureRecognizers.Add(gestureButton_sensorInfo);
 
 			//------------------filter button---------------
-			var themed_button_4 = new Xamarin.Forms.Image
+			var button_filter = new Xamarin.Forms.Image
 			{
 				Source = ImageSource.FromFile("button_grey.png"),
 
 			};
 
-			relLayout.Children.Add(themed_button_4,
+			relLayout.Children.Add(button_filter,
 					               Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 5),
 			                       Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + 214),
 					               null,
 			                       null);
 
-			var gestureButton_4 = new TapGestureRecognizer();
-			gestureButton_4.Tapped += async (s, e) =>
+			var gestureButton_filter = new TapGestureRecognizer();
+			gestureButton_filter.Tapped += async (s, e) =>
 			{
 				await Navigation.PushAsync(new FilterPage());
 			};
 
-			themed_button_4.GestureRecognizers.Add(gestureButton_4);
+			button_filter.GestureRecognizers.Add(gestureButton_filter);
 
-			var label_4 = new DipLabel
+			var label_filter = new DipLabel
 			                       {
 				                       Text = "Filter",
 				                       TextColor = Color.White,
@@ -298,14 +298,14 @@ namespace CYTATOR
 			                           FontSize = 18
 			                       };
 
-			relLayout.Children.Add(label_4,
-			                       Constraint.RelativeToView(themed_button_4, (parent, sibling) => sibling.X),
-			                       Constraint.RelativeToView(themed_button_4, (parent, sibling) => sibling.Y),
-					               Constraint.RelativeToView(themed_button_4, (parent, sibling) => sibling.Width),
-			                       Constraint.RelativeToView(themed_button_4, (parent, sibling) => sibling.Height)
+			relLayout.Children.Add(label_filter,
+			                       Constraint.RelativeToView(button_filter, (parent, sibling) => sibling.X),
+			                       Constraint.RelativeToView(button_filter, (parent, sibling) => sibling.Y),
+					               Constraint.RelativeToView(button_filter, (parent, sibling) => sibling.Width),
+			                       Constraint.RelativeToView(button_filter, (parent, sibling) => sibling.Height)
 			                      );
 
-			label_4.GestureRecognizers.Add(gestureButton_4);
+			label_filter.GestureRecognizers.Add(gestureButton_filter);
 
 			//------------------------Home-------------
 			var button_home = new Xamarin.Forms.Image

@@ -13,7 +13,7 @@ namespace CYTATOR
     {
         bool ToolbarSelected;
         string HostTemp, UIDTemp, VentLevelTemp;
-        Grid Option1;
+        Grid AutoRefreshOption;
 
         public SettingsPage()
         {
@@ -29,8 +29,8 @@ namespace CYTATOR
 
             // Option 1 - auto refresh
 
-            Option1 = CreateOptionLine("Automatic refresh", "Periodically updates the displayed information",
-                                      Helpers.Settings.AutoRefresh, option1Switcher_Toggled);
+            AutoRefreshOption = CreateOptionLine("Automatic refresh", "Periodically updates the displayed information",
+                                      Helpers.Settings.AutoRefresh, autoRefreshSwitcher_Toggled);
 
             // Log out option
 
@@ -56,9 +56,9 @@ namespace CYTATOR
             // WiFi-only option
 
             ScrollView sv = new ScrollView { };
-            StackLayout stackLayout = new StackLayout { Spacing = 0, Children = { Option1,
+            StackLayout stackLayout = new StackLayout { Spacing = 0, Children = { AutoRefreshOption,
                 CreateOptionLine("Only use WiFi", "Only a WiFi connection will be used to auto refresh the display",
-                                      Helpers.Settings.OnlyUseWifi, option2Switcher_Toggled), stackLayout1, stackLayout2 } };
+                                      Helpers.Settings.OnlyUseWifi, onlyUseWifiSwitcher_Toggled), stackLayout1, stackLayout2 } };
 
 
             sv.Content = stackLayout;
@@ -83,32 +83,32 @@ namespace CYTATOR
             ToolbarSelected = false;
         }
 
-        void option1Switcher_Toggled (object sender, ToggledEventArgs e)
+        void autoRefreshSwitcher_Toggled (object sender, ToggledEventArgs e)
         {
             Helpers.Settings.AutoRefresh = e.Value;
         }
 
-        void option2Switcher_Toggled(object sender, ToggledEventArgs e)
+        void onlyUseWifiSwitcher_Toggled(object sender, ToggledEventArgs e)
         {
             Helpers.Settings.OnlyUseWifi = e.Value;
         }
 
-        void option3Switcher_Toggled(object sender, ToggledEventArgs e)
+        void layout2Switcher_Toggled(object sender, ToggledEventArgs e)
         {
             Helpers.Settings.Layout2 = e.Value;
         }
 
-        void option2Entry_TextChanged(object sender, TextChangedEventArgs e)
+        void uidEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
             UIDTemp = e.NewTextValue;
         }
 
-        void option3Entry_TextChanged(object sender, TextChangedEventArgs e)
+        void hostEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
             HostTemp = e.NewTextValue;
         }
 
-        void option4Entry_TextChanged(object sender, TextChangedEventArgs e)
+        void ventLevelEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
             string n = e.NewTextValue;
             if (n != "")
