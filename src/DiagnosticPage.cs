@@ -344,19 +344,19 @@ namespace CYTATOR
             // Nothing is drawn unless DiagnosticData has at least SeasonFlags + 1 fields, which
             // covers every CloudDiags field the older text reads. A field that is not an integer
             // makes int.Parse throw.
-            var cloudStatus = Helpers.Settings.DiagnosticData.Split(new char[] { ',' });
-            var systemStatus = Helpers.Settings.CloudData.Split(new char[] { ',' });
+            var cloudDiags = Helpers.Settings.DiagnosticData.Split(new char[] { ',' });
+            var systemData = Helpers.Settings.CloudData.Split(new char[] { ',' });
 
-            if (cloudStatus.Length >= (int)CloudDiags.SeasonFlags + 1)
+            if (cloudDiags.Length >= (int)CloudDiags.SeasonFlags + 1)
             {
                 string buildString = "";
                 string resetText = "";
 
                 // The reset counters are shown only when the data reaches RestartCounter;
                 // otherwise that part of the text is left empty.
-                if (cloudStatus.Length >= (int)CloudDiags.RestartCounter + 1)
+                if (cloudDiags.Length >= (int)CloudDiags.RestartCounter + 1)
                 {
-                    resetText = string.Format(" - Reset: {0}, {1}", int.Parse(cloudStatus[(int)CloudDiags.PowerupCounter]), int.Parse(cloudStatus[(int)CloudDiags.RestartCounter]));
+                    resetText = string.Format(" - Reset: {0}, {1}", int.Parse(cloudDiags[(int)CloudDiags.PowerupCounter]), int.Parse(cloudDiags[(int)CloudDiags.RestartCounter]));
                 }
 
                 // A Zone2Mode of 0 is shown as Zone1Mode, so motor 2 reports zone 1's mode.
@@ -365,7 +365,7 @@ namespace CYTATOR
                 // FilterPerUsed, so shorter data gets the older text. Its format items are numbered
                 // by argument position, not by where they appear in the text; for example, {25}
                 // through {28} follow {24}.
-                if (Helpers.Settings.Gen4 && cloudStatus.Length > (int)CloudDiags.VOC && systemStatus.Length > (int)SystemData.FilterPerUsed)
+                if (Helpers.Settings.Gen4 && cloudDiags.Length > (int)CloudDiags.VOC && systemData.Length > (int)SystemData.FilterPerUsed)
                 {
                     // Here a mode of 3 means Cooling, 2 means Heating and anything else Venting.
                     // The older text below maps 1 to Venting and anything else besides 2 to
@@ -374,31 +374,31 @@ namespace CYTATOR
                                                 "\nSummer 1: {14}C, {15}\nSummer 2: {16}C, {17}\nPurge: {18}C\nAir Trans: {19}C, {20}%, {21}\nSummer: {22}\nWinter: {23}" +
                                                 "\nInternet: {24}, Filter: {28}%\n",
                                 FormatTemp(Helpers.Settings.HouseTemp), FormatTemp(Helpers.Settings.RoofTemp), Helpers.Settings.SetTemp, Helpers.Settings.VentLevel,
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.KeypadTemp])),
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.RemoteTemp])),
-                                int.Parse(cloudStatus[(int)CloudDiags.CO2]),
-                                int.Parse(cloudStatus[(int)CloudDiags.VOC]),
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.Motor1Temp])),
-                                int.Parse(cloudStatus[(int)CloudDiags.Motor1Speed]),
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.KeypadTemp])),
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.RemoteTemp])),
+                                int.Parse(cloudDiags[(int)CloudDiags.CO2]),
+                                int.Parse(cloudDiags[(int)CloudDiags.VOC]),
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.Motor1Temp])),
+                                int.Parse(cloudDiags[(int)CloudDiags.Motor1Speed]),
                                 Helpers.Settings.Zone1Mode == 3 ? "Cooling" : Helpers.Settings.Zone1Mode == 2 ? "Heating" : "Venting",
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.Motor2Temp])),
-                                int.Parse(cloudStatus[(int)CloudDiags.Motor2Speed]),
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.Motor2Temp])),
+                                int.Parse(cloudDiags[(int)CloudDiags.Motor2Speed]),
                                 z2Mode == 3 ? "Cooling" : z2Mode == 2 ? "Heating" : "Venting",
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.SummerKit1Temp])),
-                                (int.Parse(cloudStatus[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit1State) != 0 ? "Outside" : "Roof",
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.SummerKit2Temp])),
-                                (int.Parse(cloudStatus[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit2State) != 0 ? "Outside" : "Roof",
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.PurgeTemp])),
-                                FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.HeatTransTemp])),
-                                int.Parse(cloudStatus[(int)CloudDiags.HeatTransSpeed]),
-                                int.Parse(cloudStatus[(int)CloudDiags.HeatTransSpeed]) > 0 ? ((Helpers.Settings.HTMode == 1) ? "Heating" : "Cooling") : "Stopped",
-                                (int.Parse(cloudStatus[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Summer) != 0 ? "Yes" : "No",
-                                (int.Parse(cloudStatus[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Winter) != 0 ? "Yes" : "No",
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.SummerKit1Temp])),
+                                (int.Parse(cloudDiags[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit1State) != 0 ? "Outside" : "Roof",
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.SummerKit2Temp])),
+                                (int.Parse(cloudDiags[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit2State) != 0 ? "Outside" : "Roof",
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.PurgeTemp])),
+                                FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.HeatTransTemp])),
+                                int.Parse(cloudDiags[(int)CloudDiags.HeatTransSpeed]),
+                                int.Parse(cloudDiags[(int)CloudDiags.HeatTransSpeed]) > 0 ? ((Helpers.Settings.HTMode == 1) ? "Heating" : "Cooling") : "Stopped",
+                                (int.Parse(cloudDiags[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Summer) != 0 ? "Yes" : "No",
+                                (int.Parse(cloudDiags[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Winter) != 0 ? "Yes" : "No",
                                 Plugin.Connectivity.CrossConnectivity.Current.IsConnected ? "Yes" : "No",
-                                FormatHumidity(int.Parse(systemStatus[(int)SystemData.RoomHumidity])),
-                                FormatHumidity(int.Parse(systemStatus[(int)SystemData.RoofHumidity])),
+                                FormatHumidity(int.Parse(systemData[(int)SystemData.RoomHumidity])),
+                                FormatHumidity(int.Parse(systemData[(int)SystemData.RoofHumidity])),
                                 resetText,
-                                int.TryParse(systemStatus[(int)SystemData.FilterPerUsed], out int filterUsed) ? (100 - filterUsed).ToString() : "--"
+                                int.TryParse(systemData[(int)SystemData.FilterPerUsed], out int filterUsed) ? (100 - filterUsed).ToString() : "--"
                     );
                 }
                 else
@@ -409,23 +409,23 @@ namespace CYTATOR
                         "\nSummer 1: {12}C, {13}\nSummer 2: {14}C, {15}\nPurge: {16}C\nAir Trans: {17}C, {18}%, {19}\nSummer: {20}\nWinter: {21}" +
                         "\nInternet: {22}\n",
                         FormatTemp(Helpers.Settings.HouseTemp), FormatTemp(Helpers.Settings.RoofTemp), Helpers.Settings.SetTemp, Helpers.Settings.VentLevel,
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.KeypadTemp])), FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.RemoteTemp])),
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.Motor1Temp])),
-                        int.Parse(cloudStatus[(int)CloudDiags.Motor1Speed]),
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.KeypadTemp])), FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.RemoteTemp])),
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.Motor1Temp])),
+                        int.Parse(cloudDiags[(int)CloudDiags.Motor1Speed]),
                         Helpers.Settings.Zone1Mode == 1 ? "Venting" : Helpers.Settings.Zone1Mode == 2 ? "Heating" : "Cooling",
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.Motor2Temp])),
-                        int.Parse(cloudStatus[(int)CloudDiags.Motor2Speed]),
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.Motor2Temp])),
+                        int.Parse(cloudDiags[(int)CloudDiags.Motor2Speed]),
                         z2Mode == 1 ? "Venting" : z2Mode == 2 ? "Heating" : "Cooling",
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.SummerKit1Temp])),
-                        (int.Parse(cloudStatus[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit1State) != 0 ? "Outside" : "Roof",
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.SummerKit2Temp])),
-                        (int.Parse(cloudStatus[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit2State) != 0 ? "Outside" : "Roof",
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.PurgeTemp])),
-                        FormatTemp(int.Parse(cloudStatus[(int)CloudDiags.HeatTransTemp])),
-                        int.Parse(cloudStatus[(int)CloudDiags.HeatTransSpeed]),
-                        int.Parse(cloudStatus[(int)CloudDiags.HeatTransSpeed]) > 0 ? ((Helpers.Settings.HTMode == 1) ? "Heating" : "Cooling") : "Stopped",
-                        (int.Parse(cloudStatus[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Summer) != 0 ? "Yes" : "No",
-                        (int.Parse(cloudStatus[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Winter) != 0 ? "Yes" : "No",
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.SummerKit1Temp])),
+                        (int.Parse(cloudDiags[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit1State) != 0 ? "Outside" : "Roof",
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.SummerKit2Temp])),
+                        (int.Parse(cloudDiags[(int)CloudDiags.SummerKitFlags]) & (int)SummerKitFlags.SummerKit2State) != 0 ? "Outside" : "Roof",
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.PurgeTemp])),
+                        FormatTemp(int.Parse(cloudDiags[(int)CloudDiags.HeatTransTemp])),
+                        int.Parse(cloudDiags[(int)CloudDiags.HeatTransSpeed]),
+                        int.Parse(cloudDiags[(int)CloudDiags.HeatTransSpeed]) > 0 ? ((Helpers.Settings.HTMode == 1) ? "Heating" : "Cooling") : "Stopped",
+                        (int.Parse(cloudDiags[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Summer) != 0 ? "Yes" : "No",
+                        (int.Parse(cloudDiags[(int)CloudDiags.SeasonFlags]) & (int)SeasonFlags.Winter) != 0 ? "Yes" : "No",
                         Plugin.Connectivity.CrossConnectivity.Current.IsConnected ? "Yes" : "No"
                         );
                 }
@@ -455,15 +455,15 @@ namespace CYTATOR
 	    /// <summary>
 	    /// Zero or less shows as "--", and anything above 99 shows as "100".
 	    /// </summary>
-	    string FormatHumidity(int temp)
+	    string FormatHumidity(int humidity)
 	    {
-	        if (temp <= 0)
+	        if (humidity <= 0)
 	            return "--";
 
-	        if (temp > 99)
+	        if (humidity > 99)
 	            return "100";
 
-	        return temp.ToString();
+	        return humidity.ToString();
 	    }
 
         /// <summary>

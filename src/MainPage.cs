@@ -981,12 +981,12 @@ namespace CYTATOR
                 string ts = Hrs > 0 ? (Days > 0 ? (Days == 1 ? "1 day" : Days.ToString() + " days") : (Hrs == 1 ? "1 hour" : Hrs.ToString() + " hours")) : Mins.ToString() + " minutes";
 
                 byte CloudStatus = (byte)(ConnectionAvailable ? 0 : 1);
-                byte TempLevel = (byte)SystemWiFiSignalLevel;
-                string Content = ConnectionAvailable ? "Normal" : "Not available for auto refresh";
+                byte WifiLevel = (byte)SystemWiFiSignalLevel;
+                string StatusText = ConnectionAvailable ? "Normal" : "Not available for auto refresh";
                 if (DataValid == false)
                 {
                     CloudStatus = 1;
-                    Content = "The displayed information is more than " + ts + " old";
+                    StatusText = "The displayed information is more than " + ts + " old";
                 }
                 // If the device timestamp is more than 600 s behind the last successful fetch, the
                 // device has stopped posting. This forces the alert icon (state 2) and the lowest
@@ -994,13 +994,13 @@ namespace CYTATOR
                 if (ps + 600 < (int)Helpers.Settings.LastUpdatedTime.TotalSeconds)
                 {
                     CloudStatus = 2;
-                    TempLevel = 1;
-                    Content = "Cloud data not updating! Check your CYTATOR system is connected to the internet";
+                    WifiLevel = 1;
+                    StatusText = "Cloud data not updating! Check your CYTATOR system is connected to the internet";
                 }
-                // TempLevel is written back over the parsed WiFi level, so the stale-cloud
+                // WifiLevel is written back over the parsed WiFi level, so the stale-cloud
                 // override also changes the stored signal level.
-                SystemWiFiSignalLevel = TempLevel;
-                CloudStatusLabel.Text = Content;
+                SystemWiFiSignalLevel = WifiLevel;
+                CloudStatusLabel.Text = StatusText;
                 Helpers.Settings.CloudStatus = CloudStatus;
                 SetCloudStatusIcon(CloudStatus);
                 SetWifiLevelIcon(SystemWiFiSignalLevel);
@@ -1076,17 +1076,17 @@ namespace CYTATOR
             {
                 tempPS = htmlPage.Substring(ps + subStr.Length).Substring(0, htmlPage.Substring(ps + subStr.Length).IndexOf("\n"));
                 string[] sd = tempPS.Split(new char[]{ ',' });
-                var TempArray = true;
-                foreach (string tstr in sd) if (tstr == "") TempArray = false;
+                var AllFieldsSet = true;
+                foreach (string tstr in sd) if (tstr == "") AllFieldsSet = false;
                 byte TempByte;
                 // A record is used only if it has at least the 18 fields read below (an older
                 // unit's record) and none of them is empty. Anything shorter or with blanks is
                 // ignored whole.
-                if (sd.Length >= 18 && TempArray)
+                if (sd.Length >= 18 && AllFieldsSet)
                 {
-                    bool b = Helpers.Settings.Gen4;
+                    bool WasGen4 = Helpers.Settings.Gen4;
                     Helpers.Settings.Gen4 = sd.Length > 18;
-                    if (b != Helpers.Settings.Gen4) if (Helpers.Settings.PowerOn) SetBurntToastState();
+                    if (WasGen4 != Helpers.Settings.Gen4) if (Helpers.Settings.PowerOn) SetBurntToastState();
                     Helpers.Settings.CloudData = tempPS;
                     // Pattern for each setting: while a local change is in flight (HasChanged),
                     // the cloud value only clears the flag once it echoes NewValue. Otherwise the
@@ -1122,22 +1122,22 @@ namespace CYTATOR
                     }
                     else Helpers.Settings.ATU_FullMode = ATU_Full;
 
-                    bool NG = (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.NightMode) != 0;
+                    bool NightModeOn = (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.NightMode) != 0;
                     if (NightMode.HasChanged)
                     {
-                        if (NG == NightMode.NewValue) NightMode.HasChanged = false;
+                        if (NightModeOn == NightMode.NewValue) NightMode.HasChanged = false;
                     }
-                    else if (Helpers.Settings.NightMode != NG)
+                    else if (Helpers.Settings.NightMode != NightModeOn)
                     {
-                        Helpers.Settings.NightMode = NG;
-                        if (!NG)
+                        Helpers.Settings.NightMode = NightModeOn;
+                        if (!NightModeOn)
                         {
                             SetTempLabel.Text = Helpers.Settings.SetTemp.ToString();
                             if (Helpers.Settings.PowerOn)
                                 if (!Helpers.Settings.BurntToastEnabled) SetTempLabel.IsVisible = true;
                         }
                     }
-                    NightMode.LastCloudValue = NG;
+                    NightMode.LastCloudValue = NightModeOn;
 
                     TempByte = byte.Parse(sd[(byte)CloudData.SetTemp]);
                     if (SetTemp.HasChanged)
@@ -1278,9 +1278,9 @@ namespace CYTATOR
             {
                 tempPS = htmlPage.Substring(ps + subStr.Length).Substring(0, htmlPage.Substring(ps + subStr.Length).IndexOf("\n"));
                 string[] d = tempPS.Split(new char[] { ',' });
-                var TemperArray = true;
-                foreach (string tstr in d) if (tstr == "") TemperArray = false;
-                if (d.Length >= 20 && TemperArray) Helpers.Settings.DiagnosticData = tempPS;
+                var AllFieldsSet = true;
+                foreach (string tstr in d) if (tstr == "") AllFieldsSet = false;
+                if (d.Length >= 20 && AllFieldsSet) Helpers.Settings.DiagnosticData = tempPS;
             }
             // The pending state ends either when the cloud has echoed every changed setting or
             // once 80 s have passed since the last send. In both cases every HasChanged flag is

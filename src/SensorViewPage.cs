@@ -108,22 +108,22 @@ namespace CYTATOR
 
             //->set the scale
             
-            double hh = App.ScreenSize.Height;
-            double ww = App.ScreenSize.Width;
+            double height = App.ScreenSize.Height;
+            double width = App.ScreenSize.Width;
 
-            // After this, hh is always the longer side, so the same scale results in either
+            // After this, height is always the longer side, so the same scale results in either
             // orientation.
-            if (hh < ww)                       //-> re-orient for horizontal
+            if (height < width)                       //-> re-orient for horizontal
             {
-                hh = App.ScreenSize.Width;
-                ww = App.ScreenSize.Height;
+                height = App.ScreenSize.Width;
+                width = App.ScreenSize.Height;
             }
 
             // When the screen size is not yet known, a 640 x 480 screen is assumed.
-            if (hh == 0)
+            if (height == 0)
             {
-                hh = 480.0 * 640.0 / 480.0;
-                ww = 480.0;
+                height = 640.0;
+                width = 480.0;
             }
 
 
@@ -131,10 +131,10 @@ namespace CYTATOR
             // The scale fits a 240 x 386 design into the screen. For 320 x 480: width gives
             // 320/240 - 0.1 = 1.233 and height gives (480 - 50)/386 - 0.1 = 1.014. The smaller
             // value, 1.014, wins.
-            myScale = ww / 240.0 - 0.1;
+            myScale = width / 240.0 - 0.1;
 
-            if ( (hh - 50)/386.0 - 0.1 < myScale)
-                myScale = (hh - 50) / 386.0 - 0.1;
+            if ( (height - 50)/386.0 - 0.1 < myScale)
+                myScale = (height - 50) / 386.0 - 0.1;
 
             // The scale is capped so large tablets do not blow the layout up past 1.6x.
             if (myScale > 1.6)
@@ -145,7 +145,7 @@ namespace CYTATOR
 
             // The top offset grows 22 units per 0.1 of scale above 1, and shrinks below 1. At
             // scale 1.014 on 480 x 320 this gives about 22 * 0.14 + 6 = 9.1.
-            myTop = 22.0 * ( (myScale - 1) * 10 )  + (  (hh == 480 && ww == 320) ? 6 : 2);
+            myTop = 22.0 * ( (myScale - 1) * 10 )  + (  (height == 480 && width == 320) ? 6 : 2);
 
             //* Page & Layout
 
@@ -289,10 +289,10 @@ namespace CYTATOR
         {
             // CloudData is a comma-separated record whose field positions follow the SystemData
             // enum order, so the enum must not be reordered.
-            string[] temps = Settings.CloudData.Split(',');
+            string[] cloudData = Settings.CloudData.Split(',');
             // Needs at least 23 comma fields (index 0 to RoomVOC = 22) before any SystemData index
             // is read; shorter data leaves the label showing its previous text.
-            if (temps.Length > (int)SystemData.RoomVOC)
+            if (cloudData.Length > (int)SystemData.RoomVOC)
             {
                 //* Display the temp string
 
@@ -308,10 +308,10 @@ namespace CYTATOR
                     Settings.SetTemp,
                     FormatTemp(Settings.HouseTemp),
                     FormatTemp(Settings.RoofTemp),
-                    FormatHumidity(Int32.Parse(temps[(int)SystemData.RoomHumidity])),
-                    FormatHumidity(Int32.Parse(temps[(int)SystemData.RoofHumidity])),
-                    Int32.Parse(temps[(int)SystemData.RoomCO2]),
-                    Int32.Parse(temps[(int)SystemData.RoomVOC]));
+                    FormatHumidity(Int32.Parse(cloudData[(int)SystemData.RoomHumidity])),
+                    FormatHumidity(Int32.Parse(cloudData[(int)SystemData.RoofHumidity])),
+                    Int32.Parse(cloudData[(int)SystemData.RoomCO2]),
+                    Int32.Parse(cloudData[(int)SystemData.RoomVOC]));
 
                 DiagsLabel.Text = diags;
             }
@@ -330,15 +330,15 @@ namespace CYTATOR
             return (temp.ToString());
         }
 
-        string FormatHumidity(int temp)
+        string FormatHumidity(int humidity)
         {
             // Zero or negative humidity is shown as no reading, and anything over 99 is clamped to
             // 100.
-            if (temp <= 0)
+            if (humidity <= 0)
                 return ("--");
-            if (temp > 99)
+            if (humidity > 99)
                 return ("100");
-            return (temp.ToString());
+            return (humidity.ToString());
         }
 
         //*----------------------------------------------------------------------------

@@ -475,7 +475,7 @@ namespace CYTATOR.Helpers
         }
 
         /* home depth */
-        public static Int32 HomeDepthx
+        public static Int32 HomeDepth
         {
             get
             {
