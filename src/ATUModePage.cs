@@ -149,7 +149,7 @@ namespace CYTATOR
             relLayout.Children.Add(new DipLabel
             {
                 Text = "When this setting is set to Eco the Air Tempering Unit will be used economically to stop condensation and to avoid cold drafts. When set to full the Air Tempering Unit will be used whenever the house is less than set temperature (needs to be heated). Please return to the home screen to activate.",
-                FontSize = (int)new XOnPlatform<int>
+                FontSize = new XOnPlatform<int>
                 {
                     // The same size is used on every platform. It is kept per platform so each can
                     // be tuned separately.

@@ -9,13 +9,11 @@ namespace CYTATOR
 		{
             // The navigation bar uses white text on the brand blue, and MainPage is the root of
             // the navigation stack.
-            NavigationPage page1 = new NavigationPage(new MainPage())
+            MainPage = new NavigationPage(new MainPage())
                 {
                     BarTextColor = Xamarin.Forms.Color.White,
                     BarBackgroundColor = Xamarin.Forms.Color.FromHex("#0073b5")
                 };
-
-            MainPage = page1;
         }
 
         public int GetHashCode(string s)

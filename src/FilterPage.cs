@@ -274,11 +274,9 @@ namespace CYTATOR
             if (tData.Length > (byte)SystemData.FilterPerUsed && int.TryParse(tData[(byte)SystemData.FilterPerUsed], out int filterUsed))
             {
                 //Diagnostics display
-                string diagStr = "";
                 // The field holds the percentage of filter used, so life is 100 minus it. A used
                 // value of 35 shows "Life: 65%".
-                diagStr = string.Format("\n\n      Life: {0}%\n", 100 - filterUsed);
-                DiagsLabel.Text = diagStr;
+                DiagsLabel.Text = string.Format("\n\n      Life: {0}%\n", 100 - filterUsed);
             }
         }
 

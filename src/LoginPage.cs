@@ -28,7 +28,7 @@ namespace CYTATOR
 
 			public void Add(byte value)
 			{
-				byte e = (byte)(value ^ (byte)(r >> 8));
+				byte e = (byte)(value ^ (r >> 8));
 				r = (ushort)((e + r) * 52845 + 22719);
 				sum += e;
 			}

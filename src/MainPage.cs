@@ -291,7 +291,7 @@ namespace CYTATOR
             BurntToastImage.GestureRecognizers.Add(BurntToast_TapRec);
 
             relLayout.Children.Add(SetTempLabel = new DipLabel() { Text = "--", TextColor = Color.FromHex("786a6b"),
-                FontFamily = (string)new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
+                FontFamily = new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
                         WinPhone="/Assets/Fonts/leviathanhtfblack.ttf#Leviathan HTF-Black", Windows="Leviathan HTF"}, FontSize = 30d,
                 HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center },
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 64),
@@ -322,7 +322,7 @@ namespace CYTATOR
             VentBaseImage.GestureRecognizers.Add(VentLevel_TapRec);
 
             relLayout.Children.Add(VentLevelLabel = new DipLabel() { Text = "-", TextColor = Color.FromHex("786a6b"),
-                FontFamily = (string)new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
+                FontFamily = new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
                         WinPhone="/Assets/Fonts/leviathanhtfblack.ttf#Leviathan HTF-Black", Windows="Leviathan HTF"}, FontSize = 30,
                 HorizontalOptions = LayoutOptions.Center,  VerticalOptions = LayoutOptions.Center },
                 Constraint.RelativeToView(VentBaseImage, (parent, sibling) => sibling.X),
@@ -332,7 +332,7 @@ namespace CYTATOR
             VentLevelLabel.GestureRecognizers.Add(VentLevel_TapRec);
 
             relLayout.Children.Add(RoomTempLabel = new DipLabel() { Text = "--", TextColor = Color.FromHex("bbd148"),
-                FontFamily = (string)new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
+                FontFamily = new XOnPlatform<string>() {Android = "leviathanhtfblack.ttf#Leviathan HTF-Black", iOS ="Leviathan HTF-Black",
                         WinPhone="/Assets/Fonts/leviathanhtfblack.ttf#Leviathan HTF-Black", Windows="Leviathan HTF"}, FontSize = 60,
                 HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center },
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X + 70),
@@ -354,7 +354,7 @@ namespace CYTATOR
             {
                 Text = "--",
                 TextColor = Color.FromHex("bbd148"),
-                FontFamily = (string)new XOnPlatform<string>()
+                FontFamily = new XOnPlatform<string>()
                 {
                     Android = "leviathanhtfblack.ttf#Leviathan HTF-Black",
                     iOS = "Leviathan HTF-Black",
@@ -559,7 +559,7 @@ namespace CYTATOR
                 null,
                 null);
 
-            relLayout.Children.Add(CloudStatusLabel = new DipLabel() { Text = "Checking registration...", FontSize = (int)new XOnPlatform<int>() { Android = 12, iOS = 12, WinPhone = 12, Windows = 11 }, TextColor = Color.Gray, Margin = 10d, WidthRequest = 180 },
+            relLayout.Children.Add(CloudStatusLabel = new DipLabel() { Text = "Checking registration...", FontSize = new XOnPlatform<int>() { Android = 12, iOS = 12, WinPhone = 12, Windows = 11 }, TextColor = Color.Gray, Margin = 10d, WidthRequest = 180 },
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.X),
                 Constraint.RelativeToView(MainImage, (parent, sibling) => sibling.Y + 325),
                 null,
@@ -643,17 +643,17 @@ namespace CYTATOR
 
             Title = "CYTATOR Home Ventilation";
             BackgroundColor = Color.FromHex("f5f4f4");
-            Icon = (FileImageSource)"cytator_icon.png";
+            Icon = "cytator_icon.png";
 
             ToolbarItems.Add(new ToolbarItem("Refresh",
-                (string)new XOnPlatform<string>() {
+                new XOnPlatform<string>() {
                     Android="ic_refresh_white_24dp.png",
                     iOS="ic_refresh_white.png",
                     Windows="ic_refresh_white_24dp_1x.png",
                     WinPhone ="ic_refresh_white_24dp_1x.png"
                 },
                         () => { ToolbarOnSelect(Toolbar.Refresh); }));
-            ToolbarItems.Add(new ToolbarItem("Setup", (string)new XOnPlatform<string>()
+            ToolbarItems.Add(new ToolbarItem("Setup", new XOnPlatform<string>()
             {
                 Android = "ic_settings_white_24dp.png",
                 iOS = "ic_settings_white.png",
@@ -1106,16 +1106,14 @@ namespace CYTATOR
                     // Options1 bit test: eco mode is HeatOn set with ForceHeat clear. Full mode,
                     // below, is HeatOn and ForceHeat both set. For example 16 means eco, 48 means
                     // full, and 32 means neither.
-                    TempByte = ((byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.HeatOn) != 0 && (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.ForceHeat) == 0) ? (byte)1 : (byte)0;
-                    bool ATU_Eco = TempByte != 0;
+                    bool ATU_Eco = (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.HeatOn) != 0 && (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.ForceHeat) == 0;
                     if (ATU_EcoMode.HasChanged)
                     {
                         if (ATU_Eco == ATU_EcoMode.NewValue) ATU_EcoMode.HasChanged = false;
                     }
                     else Helpers.Settings.ATU_EcoMode = ATU_Eco;
 
-                    TempByte = ((byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.HeatOn) != 0 && (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.ForceHeat) != 0) ? (byte)1 : (byte)0;
-                    bool ATU_Full = TempByte != 0;
+                    bool ATU_Full = (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.HeatOn) != 0 && (byte.Parse(sd[(byte)CloudData.Options1]) & (byte)Options1.ForceHeat) != 0;
                     if (ATU_FullMode.HasChanged)
                     {
                         if (ATU_Full == ATU_FullMode.NewValue) ATU_FullMode.HasChanged = false;
@@ -1258,8 +1256,8 @@ namespace CYTATOR
                         RoofOutsideArrowImage.IsVisible = byte.Parse(sd[(byte)CloudData.PurgeArrow]) != 0;
                         RoofRoomArrowImage.IsVisible = byte.Parse(sd[(byte)CloudData.RoofArrow]) != 0;
                         OutsideRoomArrowImage.IsVisible = byte.Parse(sd[(byte)CloudData.RoomArrow]) != 0;
-                        RecircImage.IsVisible = (byte.Parse(sd[(byte)CloudData.RecircArrow]) & (byte)0x7F) != 0;
-                        HTImage.IsVisible = (byte.Parse(sd[(byte)CloudData.RecircArrow]) & (byte)0x7F) != 0;
+                        RecircImage.IsVisible = (byte.Parse(sd[(byte)CloudData.RecircArrow]) & 0x7F) != 0;
+                        HTImage.IsVisible = (byte.Parse(sd[(byte)CloudData.RecircArrow]) & 0x7F) != 0;
                         ATUImage.IsVisible = byte.Parse(sd[(byte)CloudData.ATU]) != 0;
                         ATUSunImage.IsVisible = Helpers.Settings.Layout2 && ATUImage.IsVisible;
                         SKImage.IsVisible = byte.Parse(sd[(byte)CloudData.RoomArrow]) != 0;

@@ -69,7 +69,7 @@ namespace CYTATOR
             ShowPasswordsButton.Clicked += (sender, e) =>
             {
                 txtPassword.IsPassword = !txtPassword.IsPassword;
-                ShowPasswordsButton.Text = txtPassword.IsPassword ? ShowPasswordsButton.Text = "Show Password" : ShowPasswordsButton.Text = "Hide Password";
+                ShowPasswordsButton.Text = txtPassword.IsPassword ? "Show Password" : "Hide Password";
             };
             txtPassword.Completed += (s, e) => { registerButton.Focus(); };
             var stack = new StackLayout
@@ -93,7 +93,7 @@ namespace CYTATOR
                     Padding = new Thickness(10, 10, 10, 10),
                     Children = {
                         headingLabel,
-                        (View)stack,
+                        stack,
                         registerButton
                     }
                 }
@@ -193,7 +193,7 @@ namespace CYTATOR
             return true;
         }
 
-        #region Inner Classets
+        #region Inner Classes
         class Checksum
         {
             byte sum;
@@ -228,7 +228,7 @@ namespace CYTATOR
         void ShowPasswordsClicked(object sender, EventArgs e)
         {
             txtPassword.IsPassword = !txtPassword.IsPassword;
-            ShowPasswordsButton.Text = txtPassword.IsPassword ? ShowPasswordsButton.Text = "Show Password" : ShowPasswordsButton.Text = "Hide Password";
+            ShowPasswordsButton.Text = txtPassword.IsPassword ? "Show Password" : "Hide Password";
         }
         void PasswordCompleted(object s, EventArgs e)
         {

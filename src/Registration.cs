@@ -120,17 +120,16 @@ namespace CYTATOR
 
 			public void Add (byte value)
 			{
-				byte v = (byte)(value ^ (byte)(r >> 8));
+				byte v = (byte)(value ^ (r >> 8));
 				r = (ushort)((v + r) * 52845 + 22719);
 
 				sum += v;
 			}
 			public void Add (string s)
 			{
-				string v = s;
-				for (int i = 0; i < v.Length; i++)
+				for (int i = 0; i < s.Length; i++)
 				{
-					char c = v [i];
+					char c = s [i];
 					Add ((byte)c);
 				}
 			}
@@ -478,9 +477,7 @@ namespace CYTATOR
 				Settings.PageReturnCode = (int)PageReturnCode.REGISTRATION;
 
 				await Navigation.PopModalAsync ();
-			} catch (System.Exception ex) {
-				
-				var s = ex;
+			} catch (System.Exception) {
 				await DisplayAlert ("Registration", "No cloud service available. Please try again later.", "OK");
 				Settings.Email = "";
 				registerButton.IsEnabled = true;

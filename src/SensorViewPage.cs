@@ -211,7 +211,7 @@ namespace CYTATOR
                 DiagsLabel = new DipLabel
                 {
                     Text = "Sensors here",
-                    FontSize = (int)new XOnPlatform<int> { iOS = 14, Android = 14, WinPhone = 14, Windows = 10 },
+                    FontSize = new XOnPlatform<int> { iOS = 14, Android = 14, WinPhone = 14, Windows = 10 },
                     TextColor = Color.White,
                     Margin = new Thickness(5, 3, 5, 0),
                     HorizontalOptions = LayoutOptions.Start,

@@ -131,9 +131,8 @@ namespace CYTATOR
 
             if (answer == true)
             {
-                string s = "";
-                Helpers.Settings.SaltedPassword = s;
-                Helpers.Settings.Password = s;
+                Helpers.Settings.SaltedPassword = "";
+                Helpers.Settings.Password = "";
 
                 Helpers.Settings.PageReturnCode = (int)PageReturnCode.LOGIN;
                 await Navigation.PopAsync();
@@ -192,9 +191,8 @@ namespace CYTATOR
                 }
 
                 UIDTemp = Helpers.Settings.UID = "xxsxxsxxsxx";
-                string emptyString = "";
-                Helpers.Settings.SaltedPassword = emptyString;
-                Helpers.Settings.Password = emptyString;
+                Helpers.Settings.SaltedPassword = "";
+                Helpers.Settings.Password = "";
                 Helpers.Settings.Email = "";
                 Helpers.Settings.RegMode = (int)RegistrationMode.RESET;
 

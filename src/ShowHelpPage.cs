@@ -137,7 +137,7 @@ namespace CYTATOR
                 DiagsLabel = new DipLabel
                 {
                     Text = "Sensors here",
-                    FontSize = (int)new XOnPlatform<int>
+                    FontSize = new XOnPlatform<int>
                     {
                         iOS = 12,
                         Android = 12,

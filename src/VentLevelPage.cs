@@ -50,7 +50,7 @@ namespace CYTATOR
             // 1.9 and 590/386-0.1 ≈ 1.43, so the scale is about 1.43.
             myScale = shortEdge / 240 - 0.1;
             if ( ((longEdge - 50) / 386 - 0.1) < myScale ) myScale = (longEdge - 50) / 386 - 0.1;
-            if (myScale > (1.2 + 0.4)) myScale = (1.2 + 0.4);
+            if (myScale > 1.6) myScale = 1.6;
 
             // Have to calculate manually here instead of using the Tweak method because of the scaling
             myTop = 22 * ((myScale - 1) * 10) + (longEdge == 480 && shortEdge == 320 ? 6 : 2);
