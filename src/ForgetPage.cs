@@ -80,11 +80,11 @@ namespace CYTATOR
             try
             {
                 // Get the verification code from the cloud
-                string dStr = "&email=" + Uri.EscapeDataString(myEmail);
-                // When offline, or when the cloud does not answer, the code is left empty and no
+                string requestData = "&email=" + Uri.EscapeDataString(myEmail);
+                // When offline, or when the cloud does not answer, the reply is left empty and no
                 // code has been sent.
-                string vCode = Plugin.Connectivity.CrossConnectivity.Current.IsConnected ? (await CloudAccess.IoTGetVerificationCode(dStr)) : "";
-                if (vCode == "")
+                string response = Plugin.Connectivity.CrossConnectivity.Current.IsConnected ? (await CloudAccess.IoTGetVerificationCode(requestData)) : "";
+                if (response == "")
                 {
                     await DisplayAlert("Forgot Password", "No cloud service available. Please try again later.", "OK");
                     continueButton.IsEnabled = true;
@@ -92,7 +92,7 @@ namespace CYTATOR
                 }
                 // Only a reply containing "fail" counts as a rejected e-mail. Any other reply
                 // moves on.
-                if ((vCode != "") && (vCode.IndexOf("fail") >= 0))
+                if ((response != "") && (response.IndexOf("fail") >= 0))
                 {
                     await DisplayAlert("Forgot Password", "Please check that the email entered is correct!", "OK");
                     continueButton.IsEnabled = true;

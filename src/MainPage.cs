@@ -34,7 +34,7 @@ namespace CYTATOR
         View MainImage, FanLevel1Image, FanLevel2Image, FanLevel3Image, FanLevel4Image, FanLevel5Image, CloudIcon,
              RoofOutsideArrowImage, SKImage, ATUImage;
 
-        DipLabel SetTempLabel, RoomTempLabel, RoofTempLabel, VentLevelLabel, Toastlabel, CloudStatusLabel;
+        DipLabel SetTempLabel, RoomTempLabel, RoofTempLabel, VentLevelLabel, ToastLabel, CloudStatusLabel;
         
         Mode CurrentMode;
         bool HideControls;
@@ -572,21 +572,21 @@ namespace CYTATOR
                 null,
                 null);
 
-            relLayout.Children.Add(Toastlabel = new DipLabel() { Text = "Starting...", FontSize = 12, TextColor = Color.White, Margin = new Thickness(20,2,20,2), VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, HorizontalTextAlignment = TextAlignment.Center },
+            relLayout.Children.Add(ToastLabel = new DipLabel() { Text = "Starting...", FontSize = 12, TextColor = Color.White, Margin = new Thickness(20,2,20,2), VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, HorizontalTextAlignment = TextAlignment.Center },
                 Constraint.RelativeToView(Toast, (parent, sibling) => sibling.X),
                 Constraint.RelativeToView(Toast, (parent, sibling) => sibling.Y),
                 Constraint.RelativeToView(Toast, (parent, sibling) => sibling.Width),
                 Constraint.RelativeToView(Toast, (parent, sibling) => sibling.Height));
             // Starts fully transparent so the toast is hidden until ShowToast fades it in.
             Toast.FadeTo(0, 10, null);
-            Toastlabel.FadeTo(0, 10, null);
+            ToastLabel.FadeTo(0, 10, null);
 
             // The toast timer fades the toast out when it elapses.
             ToastTimer = new Timer(0, 0);
             ToastTimer.Elapsed += (sender, args) =>
             {
                 Toast.FadeTo(0, 500, null);
-                Toastlabel.FadeTo(0, 500, null);
+                ToastLabel.FadeTo(0, 500, null);
             };
 
             relLayout.Children.Add(BusyIndicator = new ActivityIndicator() { Color = Color.FromHex("0073b5"), HeightRequest = 31, WidthRequest = 72},
@@ -1507,18 +1507,18 @@ namespace CYTATOR
             double posY = sY - Toast.Height * myScale - 5;
             if (posY > 410 + Toast.Height * myScale) posY = 390;
             else if (sY > 386) posY = 335;
-            Toastlabel.TranslationY = 
+            ToastLabel.TranslationY = 
             Toast.TranslationY = posY;
-            Toastlabel.Text = text;
+            ToastLabel.Text = text;
             if (text != "")
             {
                 Toast.FadeTo(1, 200, null);
-                Toastlabel.FadeTo(1, 200, null);
+                ToastLabel.FadeTo(1, 200, null);
             }
             else
             {
                 Toast.FadeTo(0, 500, null);
-                Toastlabel.FadeTo(0, 500, null);
+                ToastLabel.FadeTo(0, 500, null);
             }
             if (time > 0)
             {

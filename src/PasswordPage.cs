@@ -120,16 +120,16 @@ namespace CYTATOR
 
             try
             {
-                string rs = ("&name=" + name + "&email=" + Uri.EscapeDataString(email) + "&phone=&postcode=&tz=&pw="
+                string requestData = ("&name=" + name + "&email=" + Uri.EscapeDataString(email) + "&phone=&postcode=&tz=&pw="
                             + Settings.SaltedPassword);
 
-                string regback = (CrossConnectivity.Current.IsConnected) ?
-                                await CloudAccess.IoTRegister(rs) : "";
-                if (regback != "")
+                string response = (CrossConnectivity.Current.IsConnected) ?
+                                await CloudAccess.IoTRegister(requestData) : "";
+                if (response != "")
                 {
                     int idx;
                     email = pass = "";
-                    if (regback.IndexOf("active=0") >= 0)
+                    if (response.IndexOf("active=0") >= 0)
                     {
                         Settings.Email = "";
                         await DisplayAlert("Registration", "Your account is not activated. Please contact CYTATOR to activate your account.", "OK");
@@ -137,10 +137,10 @@ namespace CYTATOR
                         registerButton.IsEnabled = true;
                         return;
                     }
-                    else if (regback.IndexOf("Registration complete") >= 0) { }
-                    else if (regback.IndexOf("Already registered") >= 0)
+                    else if (response.IndexOf("Registration complete") >= 0) { }
+                    else if (response.IndexOf("Already registered") >= 0)
                     {
-                        if (regback.IndexOf("Too many devices") >= 0)
+                        if (response.IndexOf("Too many devices") >= 0)
                         {
                             Settings.Email = "";
                             await DisplayAlert("Registration", "Too many devices registered. Please contact CYTATOR.", "OK");
@@ -149,13 +149,13 @@ namespace CYTATOR
                         }
                         else
                         {
-                            if ((idx = regback.IndexOf("email=")) >= 0)
+                            if ((idx = response.IndexOf("email=")) >= 0)
                             {
-                                email = regback.Substring(idx + 6).Substring(0, regback.Substring(idx + 6).IndexOf("<"));
+                                email = response.Substring(idx + 6).Substring(0, response.Substring(idx + 6).IndexOf("<"));
                             }
-                            if ((idx = regback.IndexOf("pw=")) >= 0)
+                            if ((idx = response.IndexOf("pw=")) >= 0)
                             {
-                                pass = regback.Substring(idx + 3).Substring(0, regback.Substring(idx + 3).IndexOf("<"));
+                                pass = response.Substring(idx + 3).Substring(0, response.Substring(idx + 3).IndexOf("<"));
                             }
                             if (Settings.Email != email ||
                                 (Settings.Password != pass && Settings.SaltedPassword != pass))

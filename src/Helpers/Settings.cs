@@ -179,7 +179,7 @@ namespace CYTATOR.Helpers
         private static readonly bool sTankViewDefaultDefault = false;
 
         private const string sLastWasTankView = "lastwastankview";
-        private static readonly bool slastWasTankViewDefault = false;
+        private static readonly bool sLastWasTankViewDefault = false;
 
         private const string sAllowOneRefresh = "allonerefresh";
         private static readonly bool sAllowOneRefreshDefault = false;
@@ -714,7 +714,7 @@ namespace CYTATOR.Helpers
         {
             get
             {
-                return AppSettings.GetValueOrDefault(sLastWasTankView, slastWasTankViewDefault);
+                return AppSettings.GetValueOrDefault(sLastWasTankView, sLastWasTankViewDefault);
             }
             set
             {
